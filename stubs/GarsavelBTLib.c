@@ -1,0 +1,682 @@
+/*
+ * GarsavelBTLib.c - a stand-in for GarsavelBTLib.dll, the native SDK library of the Bluetooth
+ * radio module that src/SDKBT.cs wraps. The module and its library can't be had here, so this
+ * plain C file takes their place: there is no radio, and the devices in range are the lines of a
+ * peers file (the path in GARSAVEL_BT_PEERS, else peers.txt in the working directory), read afresh
+ * at each call that needs it. All state lives in memory for the life of the process.
+ *
+ * It exports exactly the entry points that SDKBT.cs declares, with the argument forms SDKBT.cs
+ * passes, returns the LRDBTERR codes of SDKBT.cs, and reads and writes the byte layouts that
+ * SDKBT.cs decodes. The build writes it as GarsavelBTLib.dll.so next to each program that runs
+ * the wrapper (stubs/GarsavelBTLib.targets).
+ */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dirent.h>
+#include <pthread.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+enum {
+    LRDBTERR_SUCCESS = 0,
+    LRDBTERR_BT_SBT_SERVICE_DISABLED = 258,
+    LRDBTERR_BT_SBT_SERVICE_DISABLED_ALREADY = 260,
+    LRDBTERR_BT_SBT_SERVICE_ENABLED = 261,
+    LRDBTERR_BT_SBT_SERVICE_ENABLED_ALREADY = 263,
+    LRDBTERR_SDK_SOR_NOT_REGISTERED_WITH_SERVICE = 351,
+    LRDBTERR_BT_CONF_DEVICE_NAME_NULL = 409,
+    LRDBTERR_BT_CONF_DEVICE_NAME_INVALID = 410,
+    LRDBTERR_BT_CONF_DEVICE_NAME_ALREADY_EXISTS = 411,
+    LRDBTERR_BT_CONF_DEVICE_ADDRESS_ALREADY_EXISTS = 412,
+    LRDBTERR_BT_CONF_DEVICE_ADDRESS_DOESNT_EXIST = 413,
+    LRDBTERR_BT_CONF_DEVICES_MAX_NUM_STORED = 414,
+    LRDBTERR_BT_CONF_SERVICE_CREATE_KEY_FAIL = 415,
+    LRDBTERR_BT_CONF_SERVICE_NAME_INVALID = 416,
+    LRDBTERR_BT_CONF_SERVICE_NAME_NULL = 417,
+    LRDBTERR_BT_CONF_SERVICE_NAME_ALREADY_EXISTS = 418,
+    LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID = 423,
+    LRDBTERR_BT_CONF_SERVICE_TYPE_EXISTS = 424,
+    LRDBTERR_API_BTGAP_INVALID_PARAMETER = 501,
+    LRDBTERR_API_STACK_ALREADY_OPEN = 502,
+    LRDBTERR_API_GET_REMOTE_DEVICE_NAME_FAILED = 511,
+    LRDBTERR_API_INQUIRY_START_FAILED = 516,
+    LRDBTERR_API_INQUIRY_CANCEL_FAILED = 517,
+    LRDBTERR_API_BONDING_START_FAILED = 518,
+    LRDBTERR_API_BONDING_CANCEL_FAILED = 519,
+    LRDBTERR_API_DEVICE_ALREADY_BONDED = 521,
+    LRDBTERR_API_SERVICE_CONNECT_FAILED = 522,
+    LRDBTERR_API_SERVICE_NOT_CONNECTED = 524,
+    LRDBTERR_API_SERVICE_ALREADY_CONNECTED = 525,
+    LRDBTERR_API_LOCAL_SERVICE_START_FAILED = 526,
+    LRDBTERR_API_LOCAL_SERVICE_NOT_INITIALIZED = 528,
+    LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED = 529,
+    LRDBTERR_API_SEND_FILE_FAILED = 531,
+    LRDBTERR_API_GET_FILE_FAILED = 532,
+    LRDBTERR_API_SET_DIRECTORY_FAILED = 533,
+    LRDBTERR_API_TRANSFER_IN_PROGRESS = 534,
+    LRDBTERR_API_COM_PORT_IN_USE = 537,
+    LRDBTERR_API_COM_PORT_INVALID = 538,
+    LRDBTERR_SDK_ADDRESS_STRING_INVALID = 602,
+    LRDBTERR_SDK_DEVICE_NAME_EMPTY = 605,
+    LRDBTERR_SDK_SERVICE_NOT_SUPPORTED = 611,
+    LRDBTERR_SDK_COM_PORT_ALREADY_EXISTS = 613,
+    LRDBTERR_SDK_FILE_NAME_NULL = 618,
+    LRDBTERR_API_SDP_SEARCH_NO_RECORDS_FOUND = 703,
+    LRDBTERR_API_SDP_DEVICE_CONNECTION_FAILED = 705,
+    LRDBTERR_API_BT_RSSI_FAILED = 904,
+    LRDBTERR_SDK_BT_CALLBACK_NULL = 1005
+};
+
+enum { STATE_DOWN = 0, STATE_NOT_CONNECTED = 1, STATE_CONNECTED = 2 };
+enum { CONNECTED_REMOTE_SERVICE = 0, DISCONNECTED_REMOTE_SERVICE = 1 };
+enum { INQUIRY_STANDARD = 0, INQUIRY_RSSI = 1, INQUIRY_EXTENDED = 2 };
+enum { HCI_VER_2_1 = 4, LMP_VER_2_1 = 4, BT_RADIOCHIPSET_LRDBT830 = 100, FIRMWARE = 0x0301 };
+enum { SERVICE_SerialPort = 0x1101, SERVICE_OBEXObjectPush = 0x1105, SERVICE_OBEXFileTransfer = 0x1106 };
+
+#define NAME_LEN 255
+#define NUM_DEVICES 30
+#define NUM_SERVICES 20
+#define NUM_CONNECTIONS 10
+#define MAX_VIRTUAL_PORTS 10
+#define SERVICE_CLASS_NUMBER 65
+#define MAX_FILES 32
+#define MAX_PEERS 64
+#define PATH_LEN 1024
+
+typedef struct { unsigned char address[6]; unsigned char reserved[2]; } BT_ADDRESS;
+typedef struct { unsigned char class0, class1, class2, reserved; } BT_DEVICE_CLASS;
+
+typedef struct {
+    char name[NAME_LEN];
+    BT_ADDRESS address;
+    unsigned int autoConnect;
+    unsigned int numServices;
+    BT_DEVICE_CLASS deviceClass;
+    unsigned char reserved[20];
+} BT_DEVICE;
+_Static_assert(sizeof(BT_DEVICE) == 296, "device record");
+
+typedef struct { BT_DEVICE device; unsigned int bondingResult; } BT_BONDING_RESULT;
+_Static_assert(sizeof(BT_BONDING_RESULT) == 300, "bonding result");
+
+typedef struct {
+    unsigned int autoConnect;
+    unsigned int isEnabled;
+    char filePath[NAME_LEN];
+    unsigned int portID;
+    int serviceType;
+    char serviceName[NAME_LEN];
+    unsigned int reserved[4];
+} BT_SERVICE;
+_Static_assert(sizeof(BT_SERVICE) == 544, "service record");
+
+typedef struct {
+    int rssi;
+    char name[NAME_LEN];
+    BT_ADDRESS address;
+    unsigned int isPared;
+    unsigned int isConnected;
+    unsigned int numConnections;
+    char connectedService[NUM_CONNECTIONS][NAME_LEN];
+    unsigned int isInitiatedConnection[NUM_CONNECTIONS];
+} BT_REMOTE_DEVICE_STATUS;
+_Static_assert(sizeof(BT_REMOTE_DEVICE_STATUS) == 2872, "remote device status");
+
+typedef struct {
+    char serviceName[NAME_LEN];
+    int statusChange;
+    BT_REMOTE_DEVICE_STATUS status;
+} BT_CONNECTION_STATUS;
+_Static_assert(sizeof(BT_CONNECTION_STATUS) == 3132, "connection status");
+
+typedef struct { int serviceType; unsigned short serviceUUID; } SDP_SERVICE_TYPE;
+
+typedef struct {
+    char name[NAME_LEN];
+    BT_ADDRESS address;
+    BT_DEVICE_CLASS deviceClass;
+    unsigned int numSDPResults;
+    SDP_SERVICE_TYPE services[SERVICE_CLASS_NUMBER];
+    int RSSI;
+    unsigned char extendedInquiryResponse[240];
+} BT_INQUIRY_RESULT;
+_Static_assert(sizeof(BT_INQUIRY_RESULT) == 1036, "inquiry record");
+
+typedef struct {
+    unsigned int numDevices;
+    unsigned int inquiryComplete;
+    BT_INQUIRY_RESULT results[NUM_DEVICES];
+} BT_INQUIRY_RESULTS;
+_Static_assert(sizeof(BT_INQUIRY_RESULTS) == 31088, "inquiry results");
+
+typedef struct {
+    int moduleState;
+    BT_ADDRESS address;
+    int HCIVersion;
+    int LMPVersion;
+    int radioType;
+    unsigned int firmware;
+} BT_LOCAL_DEVICE_STATUS;
+_Static_assert(sizeof(BT_LOCAL_DEVICE_STATUS) == 28, "local device status");
+
+typedef struct {
+    unsigned int DirectoryEntry;
+    unsigned int NameLength;
+    unsigned int FileSize;
+    char Name[NAME_LEN];
+} BT_FTP_DIRECTORY_ENTRY;
+
+typedef struct {
+    unsigned int requestCompleted;
+    unsigned int changeDirectorySuccess;
+    unsigned int parentDirectory;
+    char directoryName[NAME_LEN];
+    unsigned int numberDirectoryEntries;
+    BT_FTP_DIRECTORY_ENTRY entries[MAX_FILES];
+} BT_FTP_DIRECTORY_RESULT;
+_Static_assert(sizeof(BT_FTP_DIRECTORY_RESULT) == 8848, "directory result");
+
+typedef struct { unsigned int portNumber, portType, inUse; } BT_SERIAL_INFO;
+_Static_assert(sizeof(BT_SERIAL_INFO) == 12, "serial port info");
+
+typedef void (*BT_CALLBACK)(void *record, unsigned int callbackParameter);
+
+/* A device in range: one line of the peers file. */
+typedef struct {
+    BT_ADDRESS address;
+    char name[NAME_LEN + 1];
+    unsigned char deviceClass[3];
+    int rssi;
+    int services[SERVICE_CLASS_NUMBER];
+    int numServices;
+    char folder[PATH_LEN];
+} PEER;
+
+/* A stored device, with its remote services, its connections and its current FTP folder. */
+typedef struct {
+    BT_DEVICE record;
+    BT_SERVICE services[NUM_SERVICES];
+    int numServices;
+    char connected[NUM_CONNECTIONS][NAME_LEN + 1];
+    int numConnected;
+    char ftpFolder[PATH_LEN];
+} STORED_DEVICE;
+
+/* A callback due later, on a thread of its own. prepare, where set, fills the record when it is
+   due and returns 0 when it is no longer wanted. */
+typedef struct DELIVERY {
+    BT_CALLBACK callback;
+    unsigned int parameter;
+    unsigned int delayMs;
+    unsigned int id;
+    int mode;
+    int (*prepare)(struct DELIVERY *delivery);
+    void *record;
+} DELIVERY;
+
+static pthread_mutex_t stateLock = PTHREAD_MUTEX_INITIALIZER;
+static int initialized;
+static char localName[256];
+static BT_DEVICE_CLASS localClass;
+static int discoverableMode, connectableMode, pairableMode;
+static int bluetoothEnabled = 1;
+static int registeredWithStack;
+static const BT_ADDRESS localAddress = { { 0x00, 0x16, 0xA4, 0x0B, 0x7E, 0x51 }, { 0, 0 } };
+
+static unsigned int virtualPorts[MAX_VIRTUAL_PORTS];
+static int numVirtualPorts;
+
+static STORED_DEVICE devices[NUM_DEVICES];
+static int numDevices;
+static BT_SERVICE localServices[NUM_SERVICES];
+static int localStarted[NUM_SERVICES];
+static int numLocalServices;
+
+static PEER peers[MAX_PEERS];
+static int numPeers;
+static BT_ADDRESS bonded[MAX_PEERS];
+static int numBonded;
+
+static int inquiryRunning;
+static unsigned int inquiryId;
+static int bondingPending;
+static unsigned int bondingId;
+static BT_ADDRESS bondingAddress;
+static BT_CALLBACK statusCallback;
+static unsigned int statusParameter;
+static int transferRunning;
+
+static void enter(void)
+{
+    pthread_mutex_lock(&stateLock);
+    if (!initialized) {
+        gethostname(localName, sizeof(localName) - 1);
+        initialized = 1;
+    }
+}
+
+static void leave(void)
+{
+    pthread_mutex_unlock(&stateLock);
+}
+
+/* Copies an incoming name, which may lack its NUL, into a zeroed field of 256 bytes. */
+static void take_name(char *field, const char *name)
+{
+    memset(field, 0, NAME_LEN + 1);
+    if (name)
+        memcpy(field, name, strnlen(name, NAME_LEN));
+}
+
+static int same_name(const char *field, const char *name)
+{
+    char a[NAME_LEN + 1], b[NAME_LEN + 1];
+    take_name(a, field);
+    take_name(b, name);
+    return strcmp(a, b) == 0;
+}
+
+static int same_address(const BT_ADDRESS *a, const BT_ADDRESS *b)
+{
+    return memcmp(a->address, b->address, 6) == 0;
+}
+
+static void join(char *out, const char *folder, const char *name)
+{
+    if (folder[0])
+        snprintf(out, PATH_LEN, "%s/%s", folder, name);
+    else
+        snprintf(out, PATH_LEN, "%s", name);
+}
+
+static int parse_address(const char *text, size_t length, BT_ADDRESS *address)
+{
+    BT_ADDRESS parsed;
+    memset(&parsed, 0, sizeof(parsed));
+    if (length != 17)
+        return 0;
+    for (int i = 0; i < 6; i++) {
+        const char *pair = text + i * 3;
+        if (!isxdigit((unsigned char)pair[0]) || !isxdigit((unsigned char)pair[1]))
+            return 0;
+        if (i < 5 && pair[2] != ':')
+            return 0;
+        char hex[3] = { pair[0], pair[1], 0 };
+        parsed.address[i] = (unsigned char)strtoul(hex, NULL, 16);
+    }
+    *address = parsed;
+    return 1;
+}
+
+static char *next_field(char **line)
+{
+    char *field = *line;
+    char *end = strchr(field, ';');
+    if (end) {
+        *end = 0;
+        *line = end + 1;
+    } else {
+        *line = field + strlen(field);
+    }
+    return field;
+}
+
+/* Reads the peers file afresh: address;name;class;rssi;services;folder. */
+static void load_peers(void)
+{
+    const char *path = getenv("GARSAVEL_BT_PEERS");
+    char line[4096];
+    FILE *file = fopen(path && path[0] ? path : "peers.txt", "r");
+
+    numPeers = 0;
+    if (!file)
+        return;
+    while (numPeers < MAX_PEERS && fgets(line, sizeof(line), file)) {
+        PEER *peer = &peers[numPeers];
+        char *rest = line;
+        line[strcspn(line, "\r\n")] = 0;
+        if (line[0] == 0 || line[0] == '#')
+            continue;
+        memset(peer, 0, sizeof(*peer));
+        char *address = next_field(&rest);
+        if (!parse_address(address, strlen(address), &peer->address))
+            continue;
+        take_name(peer->name, next_field(&rest));
+        unsigned long deviceClass = strtoul(next_field(&rest), NULL, 16);
+        peer->deviceClass[0] = (unsigned char)(deviceClass >> 16);
+        peer->deviceClass[1] = (unsigned char)(deviceClass >> 8);
+        peer->deviceClass[2] = (unsigned char)deviceClass;
+        peer->rssi = atoi(next_field(&rest));
+        char *services = next_field(&rest);
+        for (char *uuid = strtok(services, ","); uuid && peer->numServices < SERVICE_CLASS_NUMBER; uuid = strtok(NULL, ","))
+            peer->services[peer->numServices++] = (int)strtol(uuid, NULL, 16);
+        snprintf(peer->folder, PATH_LEN, "%s", next_field(&rest));
+        numPeers++;
+    }
+    fclose(file);
+}
+
+static PEER *find_peer(const BT_ADDRESS *address)
+{
+    load_peers();
+    for (int i = 0; i < numPeers; i++)
+        if (same_address(&peers[i].address, address))
+            return &peers[i];
+    return NULL;
+}
+
+static int peer_has_service(const PEER *peer, int serviceType)
+{
+    for (int i = 0; i < peer->numServices; i++)
+        if (peer->services[i] == serviceType)
+            return 1;
+    return 0;
+}
+
+static int is_bonded(const BT_ADDRESS *address)
+{
+    for (int i = 0; i < numBonded; i++)
+        if (same_address(&bonded[i], address))
+            return 1;
+    return 0;
+}
+
+static STORED_DEVICE *find_device(const char *name)
+{
+    for (int i = 0; i < numDevices; i++)
+        if (same_name(devices[i].record.name, name))
+            return &devices[i];
+    return NULL;
+}
+
+static BT_SERVICE *find_service(BT_SERVICE *services, int count, const char *name)
+{
+    for (int i = 0; i < count; i++)
+        if (same_name(services[i].serviceName, name))
+            return &services[i];
+    return NULL;
+}
+
+static void *deliver(void *argument)
+{
+    DELIVERY *delivery = argument;
+    usleep(delivery->delayMs * 1000);
+    if (!delivery->prepare || delivery->prepare(delivery))
+        delivery->callback(delivery->record, delivery->parameter);
+    free(delivery->record);
+    free(delivery);
+    return NULL;
+}
+
+/* Hands a record to a callback on a new detached thread, after delayMs. */
+static DELIVERY *start_delivery(BT_CALLBACK callback, unsigned int parameter, size_t size, unsigned int delayMs,
+                                int (*prepare)(DELIVERY *), const void *record)
+{
+    pthread_t thread;
+    pthread_attr_t attributes;
+    DELIVERY *delivery = calloc(1, sizeof(DELIVERY));
+
+    delivery->callback = callback;
+    delivery->parameter = parameter;
+    delivery->delayMs = delayMs;
+    delivery->prepare = prepare;
+    delivery->record = calloc(1, size);
+    if (record)
+        memcpy(delivery->record, record, size);
+    pthread_attr_init(&attributes);
+    pthread_attr_setdetachstate(&attributes, PTHREAD_CREATE_DETACHED);
+    pthread_create(&thread, &attributes, deliver, delivery);
+    pthread_attr_destroy(&attributes);
+    return delivery;
+}
+
+static int port_in_use(unsigned int port)
+{
+    for (int i = 0; i < numLocalServices; i++)
+        if (localStarted[i] && localServices[i].portID == port)
+            return 1;
+    for (int d = 0; d < numDevices; d++)
+        for (int c = 0; c < devices[d].numConnected; c++) {
+            BT_SERVICE *service = find_service(devices[d].services, devices[d].numServices, devices[d].connected[c]);
+            if (service && service->portID == port)
+                return 1;
+        }
+    return 0;
+}
+
+static int any_connection(void)
+{
+    for (int i = 0; i < numDevices; i++)
+        if (devices[i].numConnected > 0)
+            return 1;
+    return 0;
+}
+
+/* ---- Local adapter ---- */
+
+int GARSAVEL_BT_SetLocalDeviceName(const char *name)
+{
+    char field[NAME_LEN + 1];
+    take_name(field, name);
+    if (field[0] == 0)
+        return LRDBTERR_SDK_DEVICE_NAME_EMPTY;
+    enter();
+    memset(localName, 0, sizeof(localName));
+    strcpy(localName, field);
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetLocalDeviceName(char *name)
+{
+    enter();
+    memcpy(name, localName, sizeof(localName));
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_SetLocalDeviceClass(BT_DEVICE_CLASS deviceClass)
+{
+    enter();
+    localClass = deviceClass;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetLocalDeviceClass(BT_DEVICE_CLASS *deviceClass)
+{
+    enter();
+    *deviceClass = localClass;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_SetDiscoverability(int mode, unsigned long long timeout)
+{
+    int valid = mode == 0
+        || (mode == 1 && timeout >= 31 && timeout <= 60)
+        || (mode == 2 && (timeout == 0 || (timeout >= 31 && timeout <= 86400)));
+    if (!valid)
+        return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
+    enter();
+    discoverableMode = mode;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_SetConnectability(int mode)
+{
+    if (mode < 0 || mode > 1)
+        return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
+    enter();
+    connectableMode = mode;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_SetPairableIOControl(int mode)
+{
+    if (mode < 0 || mode > 4)
+        return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
+    enter();
+    pairableMode = mode;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_EnableBluetooth(void)
+{
+    int result = LRDBTERR_BT_SBT_SERVICE_ENABLED_ALREADY;
+    enter();
+    if (!bluetoothEnabled) {
+        bluetoothEnabled = 1;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_DisableBluetooth(void)
+{
+    int result = LRDBTERR_BT_SBT_SERVICE_DISABLED_ALREADY;
+    enter();
+    if (bluetoothEnabled) {
+        bluetoothEnabled = 0;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_IsBluetoothEnabled(void)
+{
+    enter();
+    int result = bluetoothEnabled ? LRDBTERR_BT_SBT_SERVICE_ENABLED : LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_RegisterWithStack(void)
+{
+    int result = LRDBTERR_API_STACK_ALREADY_OPEN;
+    enter();
+    if (!registeredWithStack) {
+        registeredWithStack = 1;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_DeregisterWithStack(void)
+{
+    int result = LRDBTERR_SDK_SOR_NOT_REGISTERED_WITH_SERVICE;
+    enter();
+    if (registeredWithStack) {
+        registeredWithStack = 0;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetLocalDeviceStatus(unsigned char *status)
+{
+    BT_LOCAL_DEVICE_STATUS local;
+    enter();
+    local.moduleState = !bluetoothEnabled ? STATE_DOWN : any_connection() ? STATE_CONNECTED : STATE_NOT_CONNECTED;
+    leave();
+    local.address = localAddress;
+    local.HCIVersion = HCI_VER_2_1;
+    local.LMPVersion = LMP_VER_2_1;
+    local.radioType = BT_RADIOCHIPSET_LRDBT830;
+    local.firmware = FIRMWARE;
+    memcpy(status, &local, sizeof(local));
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetStackVersions(char *apiVersion, char *sdkVersion)
+{
+    snprintf(apiVersion, 32, "API 3.1.0 stand-in");
+    snprintf(sdkVersion, 32, "SDK 3.1.0 stand-in");
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_StrToBdAddr(const char *text, BT_ADDRESS *address)
+{
+    if (!parse_address(text, strnlen(text, 18), address))
+        return LRDBTERR_SDK_ADDRESS_STRING_INVALID;
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_BdAddrToStr(BT_ADDRESS address, char *text)
+{
+    const unsigned char *a = address.address;
+    snprintf(text, 18, "%02X:%02X:%02X:%02X:%02X:%02X", a[0], a[1], a[2], a[3], a[4], a[5]);
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_AddVirtualCOMPort(unsigned int port)
+{
+    int result = LRDBTERR_SUCCESS;
+    if (port < 1 || port > 255)
+        return LRDBTERR_API_COM_PORT_INVALID;
+    enter();
+    for (int i = 0; i < numVirtualPorts; i++)
+        if (virtualPorts[i] == port)
+            result = LRDBTERR_SDK_COM_PORT_ALREADY_EXISTS;
+    if (result == LRDBTERR_SUCCESS && numVirtualPorts == MAX_VIRTUAL_PORTS)
+        result = LRDBTERR_API_COM_PORT_INVALID;
+    if (result == LRDBTERR_SUCCESS)
+        virtualPorts[numVirtualPorts++] = port;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_RemoveVirtualCOMPort(unsigned int port)
+{
+    int result = LRDBTERR_API_COM_PORT_INVALID;
+    enter();
+    for (int i = 0; i < numVirtualPorts; i++) {
+        if (virtualPorts[i] != port)
+            continue;
+        if (port_in_use(port)) {
+            result = LRDBTERR_API_COM_PORT_IN_USE;
+            break;
+        }
+        memmove(&virtualPorts[i], &virtualPorts[i + 1], (numVirtualPorts - i - 1) * sizeof(unsigned int));
+        numVirtualPorts--;
+        result = LRDBTERR_SUCCESS;
+        break;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetVirtualCOMPorts(unsigned int *ports, unsigned int *count)
+{
+    unsigned int written = 0;
+    enter();
+    for (; written < *count && written < (unsigned int)numVirtualPorts; written++)
+        ports[written] = virtualPorts[written];
+    leave();
+    *count = written;
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetSerialPorts(BT_SERIAL_INFO *info, unsigned int *count)
+{
+    unsigned int written = 0;
+    enter();
+    for (; written < *count && written < (unsigned int)numVirtualPorts; written++) {
+        info[written].portNumber = virtualPorts[written];
+        info[written].portType = 1;
+        info[written].inUse = (unsigned int)port_in_use(virtualPorts[written]);
+    }
+    leave();
+    *count = written;
+    return LRDBTERR_SUCCESS;
+}
