@@ -2087,9 +2087,8 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// Reads all services stored for a remote device. The native status is ignored: this method
-        /// always returns LRDBTERR_SUCCESS, and a failed call yields whatever count
-        /// numberOfServices holds.
+        /// Reads all services stored for a remote device and returns the native status. On failure
+        /// the native side sets numberOfServices to 0, so no entry is decoded.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_GetAllRemoteServices(
             string deviceName, 
@@ -2113,7 +2112,7 @@ namespace Taldavia.Bluetooth
             byte[] marshal_results = new byte[BT_SDK_NUM_SERVICES * serviceSize];
             Array.Clear(marshal_results, 0, marshal_results.Length);
 
-            GARSAVEL_BT_GetAllRemoteServices(tempDeviceName, marshal_results, ref numberOfServices);
+            LRDBTERR errNum = GARSAVEL_BT_GetAllRemoteServices(tempDeviceName, marshal_results, ref numberOfServices);
 
             for (int i = 0; i < (serviceSize * numberOfServices); i = i + serviceSize)
             {
@@ -2129,7 +2128,7 @@ namespace Taldavia.Bluetooth
                 profiles[i / serviceSize].reserved = localBuffer;
             }
             
-            return LRDBTERR.LRDBTERR_SUCCESS;
+            return errNum;
         }
 
         /// <summary>

@@ -680,3 +680,390 @@ int GARSAVEL_BT_GetSerialPorts(BT_SERIAL_INFO *info, unsigned int *count)
     *count = written;
     return LRDBTERR_SUCCESS;
 }
+
+/* ---- Stored devices and services ---- */
+
+/* The rules for a device record stored as self (NULL for a new one). */
+static int check_device(const BT_DEVICE *record, const STORED_DEVICE *self)
+{
+    if (record->name[0] == 0)
+        return LRDBTERR_BT_CONF_DEVICE_NAME_NULL;
+    for (int i = 0; i < numDevices; i++) {
+        if (&devices[i] == self)
+            continue;
+        if (same_name(devices[i].record.name, record->name))
+            return LRDBTERR_BT_CONF_DEVICE_NAME_ALREADY_EXISTS;
+        if (same_address(&devices[i].record.address, &record->address))
+            return LRDBTERR_BT_CONF_DEVICE_ADDRESS_ALREADY_EXISTS;
+    }
+    return LRDBTERR_SUCCESS;
+}
+
+/* The rules for a service record stored as self (NULL for a new one) in a list. */
+static int check_service(const BT_SERVICE *services, int count, const BT_SERVICE *service, const BT_SERVICE *self, int typesUnique)
+{
+    if (service->serviceName[0] == 0)
+        return LRDBTERR_BT_CONF_SERVICE_NAME_NULL;
+    for (int i = 0; i < count; i++) {
+        if (&services[i] == self)
+            continue;
+        if (same_name(services[i].serviceName, service->serviceName))
+            return LRDBTERR_BT_CONF_SERVICE_NAME_ALREADY_EXISTS;
+        if (typesUnique && services[i].serviceType == service->serviceType)
+            return LRDBTERR_BT_CONF_SERVICE_TYPE_EXISTS;
+    }
+    if (!self && count == NUM_SERVICES)
+        return LRDBTERR_BT_CONF_SERVICE_CREATE_KEY_FAIL;
+    return LRDBTERR_SUCCESS;
+}
+
+static void store_service(BT_SERVICE *stored, const void *record, size_t size)
+{
+    char name[NAME_LEN + 1];
+    memset(stored, 0, sizeof(*stored));
+    memcpy(stored, record, size);
+    take_name(name, stored->serviceName);
+    memcpy(stored->serviceName, name, NAME_LEN);
+}
+
+static void read_device(const STORED_DEVICE *device, BT_DEVICE *record)
+{
+    *record = device->record;
+    record->numServices = (unsigned int)device->numServices;
+}
+
+int GARSAVEL_BT_GetNumDevices(unsigned int *count)
+{
+    enter();
+    *count = (unsigned int)numDevices;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetDevice(const char *name, BT_DEVICE *record)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    enter();
+    STORED_DEVICE *device = find_device(name);
+    if (device) {
+        read_device(device, record);
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetAllDevices(BT_DEVICE *records, unsigned int *count)
+{
+    unsigned int written = 0;
+    enter();
+    for (; written < *count && written < (unsigned int)numDevices; written++)
+        read_device(&devices[written], &records[written]);
+    leave();
+    *count = written;
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_AddDevice(const BT_DEVICE *record)
+{
+    BT_DEVICE stored = *record;
+    take_name(stored.name, record->name);
+    enter();
+    int result = check_device(&stored, NULL);
+    if (result == LRDBTERR_SUCCESS && numDevices == NUM_DEVICES)
+        result = LRDBTERR_BT_CONF_DEVICES_MAX_NUM_STORED;
+    if (result == LRDBTERR_SUCCESS) {
+        memset(&devices[numDevices], 0, sizeof(STORED_DEVICE));
+        devices[numDevices++].record = stored;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_ModifyDevice(const char *name, const BT_DEVICE *record)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    BT_DEVICE stored = *record;
+    take_name(stored.name, record->name);
+    enter();
+    STORED_DEVICE *device = find_device(name);
+    if (device)
+        result = check_device(&stored, device);
+    if (result == LRDBTERR_SUCCESS)
+        device->record = stored;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_DeleteDevice(const char *name)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    enter();
+    STORED_DEVICE *device = find_device(name);
+    if (device) {
+        int index = (int)(device - devices);
+        memmove(&devices[index], &devices[index + 1], (numDevices - index - 1) * sizeof(STORED_DEVICE));
+        numDevices--;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetStoredRemoteDeviceName(BT_ADDRESS address, char *name)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_ADDRESS_DOESNT_EXIST;
+    enter();
+    for (int i = 0; i < numDevices; i++)
+        if (same_address(&devices[i].record.address, &address)) {
+            memcpy(name, devices[i].record.name, NAME_LEN);
+            result = LRDBTERR_SUCCESS;
+            break;
+        }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_AddRemoteService(const char *deviceName, const BT_SERVICE *record)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    BT_SERVICE service;
+    store_service(&service, record, sizeof(service));
+    enter();
+    STORED_DEVICE *device = find_device(deviceName);
+    if (device)
+        result = check_service(device->services, device->numServices, &service, NULL, 1);
+    if (result == LRDBTERR_SUCCESS)
+        device->services[device->numServices++] = service;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetAllRemoteServices(const char *deviceName, BT_SERVICE *records, unsigned int *count)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    unsigned int written = 0;
+    enter();
+    STORED_DEVICE *device = find_device(deviceName);
+    if (device) {
+        for (; written < *count && written < (unsigned int)device->numServices; written++)
+            records[written] = device->services[written];
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    *count = written;
+    return result;
+}
+
+/* Finds a stored device's remote service by name, or by type where name is NULL. */
+static int find_remote_service(const char *deviceName, const char *name, int serviceType, STORED_DEVICE **device, BT_SERVICE **service)
+{
+    *device = find_device(deviceName);
+    if (!*device)
+        return LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    if (name) {
+        *service = find_service((*device)->services, (*device)->numServices, name);
+        return *service ? LRDBTERR_SUCCESS : LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    }
+    for (int i = 0; i < (*device)->numServices; i++)
+        if ((*device)->services[i].serviceType == serviceType) {
+            *service = &(*device)->services[i];
+            return LRDBTERR_SUCCESS;
+        }
+    return LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID;
+}
+
+int GARSAVEL_BT_GetRemoteServiceByName(const char *deviceName, const char *serviceName, BT_SERVICE *record)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    enter();
+    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    if (result == LRDBTERR_SUCCESS)
+        *record = *service;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetRemoteServiceByType(const char *deviceName, int serviceType, BT_SERVICE *record)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    enter();
+    int result = find_remote_service(deviceName, NULL, serviceType, &device, &service);
+    if (result == LRDBTERR_SUCCESS)
+        *record = *service;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_ModifyRemoteServiceByName(const char *deviceName, const char *serviceName, const BT_SERVICE *record)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    BT_SERVICE changed;
+    store_service(&changed, record, sizeof(changed));
+    enter();
+    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    if (result == LRDBTERR_SUCCESS)
+        result = check_service(device->services, device->numServices, &changed, service, 1);
+    if (result == LRDBTERR_SUCCESS)
+        *service = changed;
+    leave();
+    return result;
+}
+
+static void delete_service(BT_SERVICE *services, int *count, BT_SERVICE *service)
+{
+    int index = (int)(service - services);
+    memmove(&services[index], &services[index + 1], (*count - index - 1) * sizeof(BT_SERVICE));
+    (*count)--;
+}
+
+int GARSAVEL_BT_DeleteRemoteServiceByName(const char *deviceName, const char *serviceName)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    enter();
+    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    if (result == LRDBTERR_SUCCESS)
+        delete_service(device->services, &device->numServices, service);
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_DeleteRemoteServiceByType(const char *deviceName, int serviceType)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    enter();
+    int result = find_remote_service(deviceName, NULL, serviceType, &device, &service);
+    if (result == LRDBTERR_SUCCESS)
+        delete_service(device->services, &device->numServices, service);
+    leave();
+    return result;
+}
+
+/* ---- Local serial-port servers ---- */
+
+static int add_or_modify_local(const void *record, size_t size, const char *name)
+{
+    BT_SERVICE service;
+    BT_SERVICE *stored = NULL;
+    int result = LRDBTERR_SUCCESS;
+    store_service(&service, record, size);
+    enter();
+    if (name) {
+        stored = find_service(localServices, numLocalServices, name);
+        if (!stored)
+            result = LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    }
+    if (result == LRDBTERR_SUCCESS && service.serviceType != SERVICE_SerialPort)
+        result = LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID;
+    if (result == LRDBTERR_SUCCESS)
+        result = check_service(localServices, numLocalServices, &service, stored, 0);
+    if (result == LRDBTERR_SUCCESS && stored) {
+        *stored = service;
+    } else if (result == LRDBTERR_SUCCESS) {
+        localStarted[numLocalServices] = 0;
+        localServices[numLocalServices++] = service;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_AddSerialPortServer(const BT_SERVICE *record)
+{
+    return add_or_modify_local(record, sizeof(BT_SERVICE), NULL);
+}
+
+/* SDKBT passes 543 bytes of the record here. */
+int GARSAVEL_BT_ModifyLocalServiceByName(const char *serviceName, const unsigned char *record)
+{
+    return add_or_modify_local(record, 543, serviceName);
+}
+
+int GARSAVEL_BT_RemoveSerialPortServer(const char *serviceName)
+{
+    int result = LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    enter();
+    BT_SERVICE *service = find_service(localServices, numLocalServices, serviceName);
+    if (service) {
+        int index = (int)(service - localServices);
+        memmove(&localStarted[index], &localStarted[index + 1], (numLocalServices - index - 1) * sizeof(int));
+        delete_service(localServices, &numLocalServices, service);
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetAllLocalServices(BT_SERVICE *records, unsigned int *count)
+{
+    unsigned int written = 0;
+    enter();
+    for (; written < *count && written < (unsigned int)numLocalServices; written++)
+        records[written] = localServices[written];
+    leave();
+    *count = written;
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_GetLocalServiceByName(const char *serviceName, BT_SERVICE *record)
+{
+    int result = LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    enter();
+    BT_SERVICE *service = find_service(localServices, numLocalServices, serviceName);
+    if (service) {
+        *record = *service;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+/* Starts (start 1) or stops (start 0) a local server. */
+static int start_or_stop_local(const char *serviceName, int start)
+{
+    int result = LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    enter();
+    BT_SERVICE *service = find_service(localServices, numLocalServices, serviceName);
+    if (service) {
+        int *started = &localStarted[service - localServices];
+        if (start && *started)
+            result = LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED;
+        else if (start && !service->isEnabled)
+            result = LRDBTERR_API_LOCAL_SERVICE_START_FAILED;
+        else if (!start && !*started)
+            result = LRDBTERR_API_LOCAL_SERVICE_NOT_INITIALIZED;
+        else {
+            *started = start;
+            result = LRDBTERR_SUCCESS;
+        }
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_StartServerByName(const char *serviceName)
+{
+    return start_or_stop_local(serviceName, 1);
+}
+
+int GARSAVEL_BT_StopServerByName(const char *serviceName)
+{
+    return start_or_stop_local(serviceName, 0);
+}
+
+int GARSAVEL_BT_GetLocalServiceState(const char *serviceName, int *state)
+{
+    int result = LRDBTERR_BT_CONF_SERVICE_NAME_INVALID;
+    enter();
+    BT_SERVICE *service = find_service(localServices, numLocalServices, serviceName);
+    if (service) {
+        *state = localStarted[service - localServices] ? STATE_NOT_CONNECTED : STATE_DOWN;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}

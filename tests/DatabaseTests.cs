@@ -1,0 +1,195 @@
+using Xunit;
+using static Taldavia.Bluetooth.SDKBT;
+using static Taldavia.Bluetooth.Tests.Fixtures;
+
+namespace Taldavia.Bluetooth.Tests
+{
+    public class DatabaseTests
+    {
+        private static uint NumDevices()
+        {
+            uint count = 0;
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetNumDevices(ref count));
+            return count;
+        }
+
+        [Fact]
+        public void DeviceIsStoredReadModifiedAndDeleted()
+        {
+            uint before = NumDevices();
+            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddDevice(ref device));
+            try
+            {
+                Assert.Equal(before + 1, NumDevices());
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_ALREADY_EXISTS, GARSAVEL_BT_AddDevice(ref device));
+
+                BT_DEVICE read = new BT_DEVICE();
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetDevice("Desk Phone", ref read));
+                Assert.Equal("Desk Phone", read.deviceName);
+                Assert.Equal(device.deviceAddress.address, read.deviceAddress.address);
+                Assert.Equal(device.deviceClass, read.deviceClass);
+                Assert.Equal(1u, read.autoConnect);
+
+                BT_SERVICE service = Service("Serial", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
+                GARSAVEL_BT_AddRemoteService("Desk Phone", ref service);
+                BT_DEVICE[] all = new BT_DEVICE[BT_SDK_NUM_DEVICES];
+                uint count = (uint)all.Length;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllDevices(ref all, ref count));
+                BT_DEVICE listed = all[..(int)count][^1];
+                Assert.Equal("Desk Phone", listed.deviceName);
+                Assert.Equal(1u, listed.numServices);
+
+                device.deviceName = "Hall Phone";
+                device.autoConnect = 0;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyDevice("Desk Phone", ref device));
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_INVALID, GARSAVEL_BT_GetDevice("Desk Phone", ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetDevice("Hall Phone", ref read));
+                Assert.Equal(0u, read.autoConnect);
+                Assert.Equal(1u, read.numServices);
+                Assert.Equal(before + 1, NumDevices());
+            }
+            finally
+            {
+                GARSAVEL_BT_DeleteDevice("Desk Phone");
+                GARSAVEL_BT_DeleteDevice("Hall Phone");
+            }
+            Assert.Equal(before, NumDevices());
+        }
+
+        [Fact]
+        public void StoredNameIsFoundByAddress()
+        {
+            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            GARSAVEL_BT_AddDevice(ref device);
+            try
+            {
+                string name = "";
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetStoredRemoteDeviceName(Address(PhoneAddress), ref name));
+                Assert.Equal("Desk Phone", name);
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_ADDRESS_DOESNT_EXIST, GARSAVEL_BT_GetStoredRemoteDeviceName(Address("00:00:00:00:00:01"), ref name));
+            }
+            finally
+            {
+                GARSAVEL_BT_DeleteDevice("Desk Phone");
+            }
+        }
+
+        [Fact]
+        public void RemoteServicesAreAddedReadModifiedAndDeleted()
+        {
+            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            GARSAVEL_BT_AddDevice(ref device);
+            try
+            {
+                BT_SERVICE serial = Service("Serial", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
+                BT_SERVICE push = Service("Push", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, 0);
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref serial));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref push));
+                BT_SERVICE pushAgain = Service("Push 2", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, 0);
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_EXISTS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref pushAgain));
+
+                BT_SERVICE[] services = new BT_SERVICE[BT_SDK_NUM_SERVICES];
+                uint count = (uint)services.Length;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllRemoteServices("Desk Phone", ref services, ref count));
+                Assert.Equal(2u, count);
+                Assert.Equal(new[] { "Serial", "Push" }, new[] { services[0].serviceName, services[1].serviceName });
+
+                BT_SERVICE read = new BT_SERVICE();
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Desk Phone", "Serial", ref read));
+                Assert.Equal((BT_SERVICE_TYPE.SERVICE_SerialPort, 3u, 1u), (read.serviceType, read.portID, read.isEnabled));
+                read = new BT_SERVICE();
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, ref read));
+                Assert.Equal("Push", read.serviceName);
+
+                serial.serviceName = "Serial B";
+                serial.portID = 4;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyRemoteServiceByName("Desk Phone", "Serial", serial));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Desk Phone", "Serial B", ref read));
+                Assert.Equal(4u, read.portID);
+
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByName("Desk Phone", "Serial B"));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID, GARSAVEL_BT_DeleteRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
+                count = (uint)services.Length;
+                GARSAVEL_BT_GetAllRemoteServices("Desk Phone", ref services, ref count);
+                Assert.Equal(0u, count);
+            }
+            finally
+            {
+                GARSAVEL_BT_DeleteDevice("Desk Phone");
+            }
+        }
+
+        [Fact]
+        public void SerialPortServerIsAddedStartedStoppedAndRemoved()
+        {
+            BT_SERVICE server = Service("Console", BT_SERVICE_TYPE.SERVICE_SerialPort, 5);
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddSerialPortServer(ref server));
+            GARSAVEL_BT_AddVirtualCOMPort(6);
+            try
+            {
+                BT_SERVICE[] services = new BT_SERVICE[BT_SDK_NUM_SERVICES];
+                uint count = (uint)services.Length;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllLocalServices(ref services, ref count));
+                Assert.Equal(1u, count);
+                Assert.Equal("Console", services[0].serviceName);
+
+                BT_SERVICE read = new BT_SERVICE();
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceByName("Console", ref read));
+                Assert.Equal(5u, read.portID);
+                BT_MODULE_STATE state = BT_MODULE_STATE.STATE_CONNECTED;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceState("Console", ref state));
+                Assert.Equal(BT_MODULE_STATE.STATE_DOWN, state);
+
+                read.portID = 6;
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyLocalServiceByName("Console", ref read));
+                GARSAVEL_BT_GetLocalServiceByName("Console", ref read);
+                Assert.Equal(6u, read.portID);
+
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StartServerByName("Console"));
+                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED, GARSAVEL_BT_StartServerByName("Console"));
+                GARSAVEL_BT_GetLocalServiceState("Console", ref state);
+                Assert.Equal(BT_MODULE_STATE.STATE_NOT_CONNECTED, state);
+                BT_SERIAL_INFO[] serial = new BT_SERIAL_INFO[1];
+                count = 1;
+                GARSAVEL_BT_GetSerialPorts(ref serial, ref count);
+                Assert.Equal(1u, serial[0].inUse);
+                Assert.Equal(LRDBTERR.LRDBTERR_API_COM_PORT_IN_USE, GARSAVEL_BT_RemoveVirtualCOMPort(6));
+
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StopServerByName("Console"));
+                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_NOT_INITIALIZED, GARSAVEL_BT_StopServerByName("Console"));
+                GARSAVEL_BT_GetLocalServiceState("Console", ref state);
+                Assert.Equal(BT_MODULE_STATE.STATE_DOWN, state);
+            }
+            finally
+            {
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_RemoveSerialPortServer("Console"));
+                GARSAVEL_BT_RemoveVirtualCOMPort(6);
+            }
+            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_NAME_INVALID, GARSAVEL_BT_StartServerByName("Console"));
+        }
+
+        [Fact]
+        public void ServicesOfADeviceNeverStoredAreAnError()
+        {
+            BT_SERVICE[] services = new BT_SERVICE[BT_SDK_NUM_SERVICES];
+            uint count = (uint)services.Length;
+            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_INVALID, GARSAVEL_BT_GetAllRemoteServices("Never Stored", ref services, ref count));
+            Assert.Equal(0u, count);
+        }
+
+        [Fact]
+        public void FailedReadsLeaveTheCallersRecordAsItWas()
+        {
+            BT_DEVICE device = Device("Kept", PhoneAddress);
+            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_INVALID, GARSAVEL_BT_GetDevice("Never Stored", ref device));
+            Assert.Equal("Kept", device.deviceName);
+            Assert.Equal(1u, device.autoConnect);
+
+            BT_SERVICE service = Service("Kept", BT_SERVICE_TYPE.SERVICE_SerialPort, 8);
+            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_NAME_INVALID, GARSAVEL_BT_GetLocalServiceByName("Never Added", ref service));
+            Assert.Equal(("Kept", 8u), (service.serviceName, service.portID));
+        }
+    }
+}
