@@ -1182,13 +1182,13 @@ namespace Taldavia.Bluetooth
             
             // Device record offsets: name 0..254, address 255..260, reserved 261..262, padding
             // 263, autoConnect 264, numServices 268, class 272, reserved 276..295.
-            int autoConnPosition = 263;
+            int autoConnPosition = 264;
             int numServicesPosition = autoConnPosition + 4;
             int devClassPosition = numServicesPosition + 4;
             int reservedPosition = devClassPosition + 4;
-            // With reservedPosition = 275 this gives 275 + 20 + 1 = 296, the first byte after the
-            // device record, where the bonding result uint begins.
-            int bondingResultPosition = reservedPosition + 20 + 1;
+            // 276 + 20 = 296, the first byte after the device record, where the bonding result
+            // uint begins.
+            int bondingResultPosition = reservedPosition + 20;
             byte[] marshal_results = new byte[bonding_error_size];
             Array.Clear(marshal_results, 0, bonding_error_size);
             Marshal.Copy(bonding_result, marshal_results, 0, bonding_error_size);
@@ -1199,8 +1199,8 @@ namespace Taldavia.Bluetooth
             non_marshal_bonding_result.btDevice.deviceAddress.address = new byte[6];
             non_marshal_bonding_result.btDevice.deviceAddress.reserved = new byte[2];
             Array.Copy(marshal_results, 255, non_marshal_bonding_result.btDevice.deviceAddress.address, 0, 6);
-            Array.Copy(BitConverter.GetBytes(non_marshal_bonding_result.btDevice.autoConnect), 0, marshal_results, autoConnPosition, 4);
-            Array.Copy(BitConverter.GetBytes(non_marshal_bonding_result.btDevice.numServices), 0, marshal_results, numServicesPosition, 4);
+            non_marshal_bonding_result.btDevice.autoConnect = BitConverter.ToUInt32(marshal_results, autoConnPosition);
+            non_marshal_bonding_result.btDevice.numServices = BitConverter.ToUInt32(marshal_results, numServicesPosition);
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass0 = marshal_results[devClassPosition];
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass1 = marshal_results[devClassPosition + 1];
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass2 = marshal_results[devClassPosition + 2];
@@ -1235,8 +1235,8 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// Starts bonding by name. Unlike the address variant, this one keeps its GCHandle in a
-        /// local and releases it after the native call returns.
+        /// Starts bonding by name. Like the address variant, the bridge delegate is rooted for the
+        /// process lifetime because the result arrives asynchronously.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_BondingStartDeviceName(
             string              deviceName, 
@@ -1246,7 +1246,7 @@ namespace Taldavia.Bluetooth
 
             _bondingResultCallback = callback;
             _Bonding_Result_Event_Callback marshal_callback = new _Bonding_Result_Event_Callback(ConvertBTBonding);
-            GCHandle gcSafetyHandle = GCHandle.Alloc(marshal_callback);
+            GCHandle.Alloc(marshal_callback);
             IntPtr p_callback = Marshal.GetFunctionPointerForDelegate(marshal_callback);
 
             byte []   byteName = new byte[BT_SDK_DEVICE_NAME_LEN];
@@ -1258,7 +1258,6 @@ namespace Taldavia.Bluetooth
             errNum = GARSAVEL_BT_BondingStartDeviceName(
                 byteName, 
                 p_callback, CallbackParameter);
-            gcSafetyHandle.Free();
             return errNum;
         }
 

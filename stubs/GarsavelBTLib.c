@@ -1067,3 +1067,350 @@ int GARSAVEL_BT_GetLocalServiceState(const char *serviceName, int *state)
     leave();
     return result;
 }
+
+/* ---- Radio ---- */
+
+static int inquiry_prepare(DELIVERY *delivery)
+{
+    BT_INQUIRY_RESULTS *results = delivery->record;
+    enter();
+    if (!inquiryRunning || inquiryId != delivery->id) {
+        leave();
+        return 0;
+    }
+    inquiryRunning = 0;
+    load_peers();
+    for (int i = 0; i < numPeers && i < NUM_DEVICES; i++) {
+        BT_INQUIRY_RESULT *result = &results->results[i];
+        const PEER *peer = &peers[i];
+        size_t nameLength = strlen(peer->name);
+        memcpy(result->name, peer->name, nameLength);
+        result->address = peer->address;
+        result->deviceClass.class0 = peer->deviceClass[0];
+        result->deviceClass.class1 = peer->deviceClass[1];
+        result->deviceClass.class2 = peer->deviceClass[2];
+        result->numSDPResults = (unsigned int)peer->numServices;
+        for (int s = 0; s < peer->numServices; s++) {
+            result->services[s].serviceType = peer->services[s];
+            result->services[s].serviceUUID = (unsigned short)peer->services[s];
+        }
+        if (delivery->mode != INQUIRY_STANDARD)
+            result->RSSI = peer->rssi;
+        if (delivery->mode == INQUIRY_EXTENDED) {
+            if (nameLength > sizeof(result->extendedInquiryResponse) - 2)
+                nameLength = sizeof(result->extendedInquiryResponse) - 2;
+            result->extendedInquiryResponse[0] = (unsigned char)(nameLength + 1);
+            result->extendedInquiryResponse[1] = 0x09;
+            memcpy(&result->extendedInquiryResponse[2], peer->name, nameLength);
+        }
+        results->numDevices++;
+    }
+    results->inquiryComplete = 1;
+    leave();
+    return 1;
+}
+
+int GARSAVEL_BT_InquiryStart(int mode, unsigned int timeout, BT_CALLBACK callback, unsigned int parameter)
+{
+    int result = LRDBTERR_SUCCESS;
+    enter();
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (mode < INQUIRY_STANDARD || mode > INQUIRY_EXTENDED || timeout < 2 || timeout > 60)
+        result = LRDBTERR_API_BTGAP_INVALID_PARAMETER;
+    else if (inquiryRunning)
+        result = LRDBTERR_API_INQUIRY_START_FAILED;
+    else {
+        inquiryRunning = 1;
+        inquiryId++;
+        DELIVERY *delivery = start_delivery(callback, parameter, sizeof(BT_INQUIRY_RESULTS), 100, inquiry_prepare, NULL);
+        delivery->id = inquiryId;
+        delivery->mode = mode;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_InquiryCancel(void)
+{
+    int result = LRDBTERR_API_INQUIRY_CANCEL_FAILED;
+    enter();
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (inquiryRunning) {
+        inquiryRunning = 0;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetRemoteDeviceName(BT_ADDRESS address, char *name)
+{
+    int result = LRDBTERR_API_GET_REMOTE_DEVICE_NAME_FAILED;
+    enter();
+    PEER *peer = find_peer(&address);
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (peer) {
+        memcpy(name, peer->name, NAME_LEN);
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_SDP_ServiceSearch(BT_ADDRESS address, int *services, unsigned int numServices, unsigned int *found)
+{
+    int result = LRDBTERR_SUCCESS;
+    unsigned int written = 0;
+    enter();
+    PEER *peer = find_peer(&address);
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (!peer)
+        result = LRDBTERR_API_SDP_DEVICE_CONNECTION_FAILED;
+    else if (peer->numServices == 0)
+        result = LRDBTERR_API_SDP_SEARCH_NO_RECORDS_FOUND;
+    else
+        for (; written < numServices && written < NUM_SERVICES && written < (unsigned int)peer->numServices; written++)
+            services[written] = peer->services[written];
+    leave();
+    *found = written;
+    return result;
+}
+
+static int bonding_prepare(DELIVERY *delivery)
+{
+    BT_BONDING_RESULT *result = delivery->record;
+    enter();
+    if (!bondingPending || bondingId != delivery->id) {
+        leave();
+        return 0;
+    }
+    bondingPending = 0;
+    PEER *peer = find_peer(&bondingAddress);
+    result->device.address = bondingAddress;
+    if (peer) {
+        memcpy(result->device.name, peer->name, NAME_LEN);
+        result->device.deviceClass.class0 = peer->deviceClass[0];
+        result->device.deviceClass.class1 = peer->deviceClass[1];
+        result->device.deviceClass.class2 = peer->deviceClass[2];
+        result->device.numServices = (unsigned int)peer->numServices;
+    }
+    for (int i = 0; i < numDevices; i++)
+        if (same_address(&devices[i].record.address, &bondingAddress))
+            result->device.autoConnect = devices[i].record.autoConnect;
+    result->bondingResult = 0;
+    if (!is_bonded(&bondingAddress) && numBonded < MAX_PEERS)
+        bonded[numBonded++] = bondingAddress;
+    leave();
+    return 1;
+}
+
+/* Called with the state locked. */
+static int start_bonding(const BT_ADDRESS *address, BT_CALLBACK callback, unsigned int parameter)
+{
+    if (!bluetoothEnabled)
+        return LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    if (!find_peer(address) || bondingPending)
+        return LRDBTERR_API_BONDING_START_FAILED;
+    if (is_bonded(address))
+        return LRDBTERR_API_DEVICE_ALREADY_BONDED;
+    bondingPending = 1;
+    bondingId++;
+    bondingAddress = *address;
+    start_delivery(callback, parameter, sizeof(BT_BONDING_RESULT), 100, bonding_prepare, NULL)->id = bondingId;
+    return LRDBTERR_SUCCESS;
+}
+
+/* Called with the state locked. */
+static int cancel_bonding(const BT_ADDRESS *address)
+{
+    if (!bluetoothEnabled)
+        return LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    if (!bondingPending || !same_address(&bondingAddress, address))
+        return LRDBTERR_API_BONDING_CANCEL_FAILED;
+    bondingPending = 0;
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_BondingStartBDADDR(BT_ADDRESS address, BT_CALLBACK callback, unsigned int parameter)
+{
+    enter();
+    int result = start_bonding(&address, callback, parameter);
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_BondingStartDeviceName(const char *name, BT_CALLBACK callback, unsigned int parameter)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    enter();
+    STORED_DEVICE *device = find_device(name);
+    if (device)
+        result = start_bonding(&device->record.address, callback, parameter);
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_BondingCancelBDADDR(BT_ADDRESS address)
+{
+    enter();
+    int result = cancel_bonding(&address);
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_BondingCancelDeviceName(const char *name)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    enter();
+    STORED_DEVICE *device = find_device(name);
+    if (device)
+        result = cancel_bonding(&device->record.address);
+    leave();
+    return result;
+}
+
+static void remote_status(const STORED_DEVICE *device, BT_REMOTE_DEVICE_STATUS *status)
+{
+    PEER *peer = find_peer(&device->record.address);
+    memset(status, 0, sizeof(*status));
+    status->rssi = peer ? peer->rssi : 0;
+    memcpy(status->name, device->record.name, NAME_LEN);
+    status->address = device->record.address;
+    status->isPared = (unsigned int)is_bonded(&device->record.address);
+    status->isConnected = device->numConnected > 0;
+    status->numConnections = (unsigned int)device->numConnected;
+    for (int i = 0; i < device->numConnected; i++) {
+        memcpy(status->connectedService[i], device->connected[i], NAME_LEN);
+        status->isInitiatedConnection[i] = 1;
+    }
+}
+
+/* Called with the state locked: tells the registered callback of a connection's change. */
+static void report_connection(const STORED_DEVICE *device, const char *serviceName, int change)
+{
+    BT_CONNECTION_STATUS status;
+    if (!statusCallback)
+        return;
+    memset(&status, 0, sizeof(status));
+    memcpy(status.serviceName, serviceName, NAME_LEN);
+    status.statusChange = change;
+    remote_status(device, &status.status);
+    start_delivery(statusCallback, statusParameter, sizeof(status), 10, NULL, &status);
+}
+
+static int find_connection(const STORED_DEVICE *device, const char *serviceName)
+{
+    for (int i = 0; i < device->numConnected; i++)
+        if (same_name(device->connected[i], serviceName))
+            return i;
+    return -1;
+}
+
+int GARSAVEL_BT_ServiceConnect(const char *deviceName, const char *serviceName)
+{
+    STORED_DEVICE *device;
+    BT_SERVICE *service;
+    enter();
+    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (result == LRDBTERR_BT_CONF_SERVICE_NAME_INVALID)
+        result = LRDBTERR_API_SERVICE_CONNECT_FAILED;
+    else if (result == LRDBTERR_SUCCESS) {
+        PEER *peer = find_peer(&device->record.address);
+        if (find_connection(device, serviceName) >= 0)
+            result = LRDBTERR_API_SERVICE_ALREADY_CONNECTED;
+        else if (!peer || !peer_has_service(peer, service->serviceType) || !service->isEnabled
+                 || device->numConnected == NUM_CONNECTIONS)
+            result = LRDBTERR_API_SERVICE_CONNECT_FAILED;
+        else {
+            take_name(device->connected[device->numConnected++], service->serviceName);
+            report_connection(device, service->serviceName, CONNECTED_REMOTE_SERVICE);
+        }
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_ServiceDisconnect(const char *deviceName, const char *serviceName)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    char name[NAME_LEN + 1];
+    enter();
+    STORED_DEVICE *device = find_device(deviceName);
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (device) {
+        int index = find_connection(device, serviceName);
+        result = LRDBTERR_API_SERVICE_NOT_CONNECTED;
+        if (index >= 0) {
+            strcpy(name, device->connected[index]);
+            memmove(device->connected[index], device->connected[index + 1], (device->numConnected - index - 1) * sizeof(device->connected[0]));
+            device->numConnected--;
+            report_connection(device, name, DISCONNECTED_REMOTE_SERVICE);
+            result = LRDBTERR_SUCCESS;
+        }
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_RegisterConnectionStatus(BT_CALLBACK callback, unsigned int parameter)
+{
+    enter();
+    statusCallback = callback;
+    statusParameter = parameter;
+    leave();
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_DeregisterConnectionStatus(void)
+{
+    int result = LRDBTERR_SDK_BT_CALLBACK_NULL;
+    enter();
+    if (statusCallback) {
+        statusCallback = NULL;
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+/* SDKBT passes a 2869-byte buffer: the status is built whole and copied that far. */
+int GARSAVEL_BT_GetRemoteDeviceStatus(const char *deviceName, unsigned char *status)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    BT_REMOTE_DEVICE_STATUS whole;
+    enter();
+    STORED_DEVICE *device = find_device(deviceName);
+    if (device) {
+        remote_status(device, &whole);
+        memcpy(status, &whole, 2869);
+        result = LRDBTERR_SUCCESS;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_GetRSSI(const char *deviceName, int *rssi)
+{
+    int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    enter();
+    STORED_DEVICE *device = find_device(deviceName);
+    if (!bluetoothEnabled)
+        result = LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    else if (device) {
+        PEER *peer = find_peer(&device->record.address);
+        result = LRDBTERR_API_BT_RSSI_FAILED;
+        if (peer) {
+            *rssi = peer->rssi;
+            result = LRDBTERR_SUCCESS;
+        }
+    }
+    leave();
+    return result;
+}
