@@ -411,12 +411,20 @@ static void *deliver(void *argument)
     return NULL;
 }
 
+static void start_thread(void *(*run)(void *), void *argument)
+{
+    pthread_t thread;
+    pthread_attr_t attributes;
+    pthread_attr_init(&attributes);
+    pthread_attr_setdetachstate(&attributes, PTHREAD_CREATE_DETACHED);
+    pthread_create(&thread, &attributes, run, argument);
+    pthread_attr_destroy(&attributes);
+}
+
 /* Hands a record to a callback on a new detached thread, after delayMs. */
 static DELIVERY *start_delivery(BT_CALLBACK callback, unsigned int parameter, size_t size, unsigned int delayMs,
                                 int (*prepare)(DELIVERY *), const void *record)
 {
-    pthread_t thread;
-    pthread_attr_t attributes;
     DELIVERY *delivery = calloc(1, sizeof(DELIVERY));
 
     delivery->callback = callback;
@@ -426,10 +434,7 @@ static DELIVERY *start_delivery(BT_CALLBACK callback, unsigned int parameter, si
     delivery->record = calloc(1, size);
     if (record)
         memcpy(delivery->record, record, size);
-    pthread_attr_init(&attributes);
-    pthread_attr_setdetachstate(&attributes, PTHREAD_CREATE_DETACHED);
-    pthread_create(&thread, &attributes, deliver, delivery);
-    pthread_attr_destroy(&attributes);
+    start_thread(deliver, delivery);
     return delivery;
 }
 
@@ -1411,6 +1416,249 @@ int GARSAVEL_BT_GetRSSI(const char *deviceName, int *rssi)
             result = LRDBTERR_SUCCESS;
         }
     }
+    leave();
+    return result;
+}
+
+/* ---- OBEX ---- */
+
+typedef struct { FILE *source; FILE *target; } TRANSFER;
+
+/* Called with the state locked: the stored device and its peer, for a service the peer must offer. */
+static int obex_peer(const char *deviceName, int serviceType, STORED_DEVICE **device, PEER **peer)
+{
+    if (!bluetoothEnabled)
+        return LRDBTERR_BT_SBT_SERVICE_DISABLED;
+    *device = find_device(deviceName);
+    if (!*device)
+        return LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
+    *peer = find_peer(&(*device)->record.address);
+    if (!*peer)
+        return LRDBTERR_API_SERVICE_CONNECT_FAILED;
+    if (!peer_has_service(*peer, serviceType))
+        return LRDBTERR_SDK_SERVICE_NOT_SUPPORTED;
+    return LRDBTERR_SUCCESS;
+}
+
+/* A sub-folder of the current remote folder: its path from the root into relative. */
+static int sub_folder(const char *root, const char *current, const char *name, char *relative)
+{
+    char path[PATH_LEN];
+    struct stat info;
+    if (name[0] == 0 || name[0] == '/' || strstr(name, ".."))
+        return 0;
+    join(relative, current, name);
+    join(path, root, relative);
+    return stat(path, &info) == 0 && S_ISDIR(info.st_mode);
+}
+
+static int not_dots(const struct dirent *entry)
+{
+    return strcmp(entry->d_name, ".") != 0 && strcmp(entry->d_name, "..") != 0;
+}
+
+static int by_name(const struct dirent **a, const struct dirent **b)
+{
+    return strcmp((*a)->d_name, (*b)->d_name);
+}
+
+static void list_folder(const char *root, const char *relative, BT_FTP_DIRECTORY_RESULT *listing)
+{
+    char folder[PATH_LEN], path[PATH_LEN];
+    struct dirent **entries;
+    struct stat info;
+    join(folder, root, relative);
+    int count = scandir(folder, &entries, not_dots, by_name);
+
+    memset(listing, 0, sizeof(*listing));
+    listing->requestCompleted = 1;
+    listing->changeDirectorySuccess = 1;
+    listing->parentDirectory = relative[0] != 0;
+    listing->directoryName[0] = '/';
+    memcpy(listing->directoryName + 1, relative, strnlen(relative, NAME_LEN - 2));
+    for (int i = 0; i < count; i++) {
+        if (i < MAX_FILES && snprintf(path, PATH_LEN, "%s/%s", folder, entries[i]->d_name) > 0 && stat(path, &info) == 0) {
+            BT_FTP_DIRECTORY_ENTRY *entry = &listing->entries[listing->numberDirectoryEntries++];
+            entry->DirectoryEntry = S_ISDIR(info.st_mode) ? 1 : 0;
+            entry->NameLength = (unsigned int)strlen(entries[i]->d_name);
+            entry->FileSize = S_ISDIR(info.st_mode) ? 0 : (unsigned int)info.st_size;
+            memcpy(entry->Name, entries[i]->d_name, strnlen(entries[i]->d_name, NAME_LEN - 1));
+        }
+        free(entries[i]);
+    }
+    if (count >= 0)
+        free(entries);
+}
+
+/* Copies in 4 KiB blocks, pausing pauseMs after each to stand for the link. */
+static void copy_file(FILE *source, FILE *target, unsigned int pauseMs)
+{
+    char block[4096];
+    size_t length;
+    while ((length = fread(block, 1, sizeof(block), source)) > 0) {
+        fwrite(block, 1, length, target);
+        usleep(pauseMs * 1000);
+    }
+    fclose(source);
+    fclose(target);
+}
+
+static void *run_transfer(void *argument)
+{
+    TRANSFER *transfer = argument;
+    copy_file(transfer->source, transfer->target, 10);
+    free(transfer);
+    enter();
+    transferRunning = 0;
+    leave();
+    return NULL;
+}
+
+int GARSAVEL_BT_OBEX_Push(const char *deviceName, const char *filePath, const char *fileName)
+{
+    STORED_DEVICE *device;
+    PEER *peer;
+    char folder[PATH_LEN], localFolder[NAME_LEN + 1], name[NAME_LEN + 1], source[PATH_LEN], target[PATH_LEN];
+    enter();
+    int result = obex_peer(deviceName, SERVICE_OBEXObjectPush, &device, &peer);
+    if (result == LRDBTERR_SUCCESS)
+        strcpy(folder, peer->folder);
+    leave();
+    if (result != LRDBTERR_SUCCESS)
+        return result;
+    take_name(name, fileName);
+    if (name[0] == 0)
+        return LRDBTERR_SDK_FILE_NAME_NULL;
+    take_name(localFolder, filePath);
+    join(source, localFolder, name);
+    join(target, folder, name);
+    FILE *in = fopen(source, "rb");
+    FILE *out = in ? fopen(target, "wb") : NULL;
+    if (!out) {
+        if (in)
+            fclose(in);
+        return LRDBTERR_API_SEND_FILE_FAILED;
+    }
+    copy_file(in, out, 0);
+    return LRDBTERR_SUCCESS;
+}
+
+/* FTP push (pull 0) from a local file into the current remote folder, or pull (pull 1) back. */
+static int ftp_transfer(const char *deviceName, const char *filePath, const char *fileName, int pull)
+{
+    STORED_DEVICE *device;
+    PEER *peer;
+    char remote[PATH_LEN], localFolder[NAME_LEN + 1], name[NAME_LEN + 1], local[PATH_LEN], remoteFile[PATH_LEN];
+    int failed = pull ? LRDBTERR_API_GET_FILE_FAILED : LRDBTERR_API_SEND_FILE_FAILED;
+    enter();
+    int result = obex_peer(deviceName, SERVICE_OBEXFileTransfer, &device, &peer);
+    if (result == LRDBTERR_SUCCESS && transferRunning)
+        result = LRDBTERR_API_TRANSFER_IN_PROGRESS;
+    if (result == LRDBTERR_SUCCESS) {
+        transferRunning = 1;
+        join(remote, peer->folder, device->ftpFolder);
+    }
+    leave();
+    if (result != LRDBTERR_SUCCESS)
+        return result;
+
+    take_name(name, fileName);
+    take_name(localFolder, filePath);
+    join(local, localFolder, name);
+    join(remoteFile, remote, name);
+    FILE *source = NULL, *target = NULL;
+    if (name[0] == 0)
+        result = LRDBTERR_SDK_FILE_NAME_NULL;
+    else if (!(source = fopen(pull ? remoteFile : local, "rb")) || !(target = fopen(pull ? local : remoteFile, "wb")))
+        result = failed;
+    if (result != LRDBTERR_SUCCESS) {
+        if (source)
+            fclose(source);
+        enter();
+        transferRunning = 0;
+        leave();
+        return result;
+    }
+    TRANSFER *transfer = malloc(sizeof(TRANSFER));
+    transfer->source = source;
+    transfer->target = target;
+    start_thread(run_transfer, transfer);
+    return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_OBEX_FTP_Push(const char *deviceName, const char *filePath, const char *fileName)
+{
+    return ftp_transfer(deviceName, filePath, fileName, 0);
+}
+
+int GARSAVEL_BT_OBEX_FTP_Pull(const char *deviceName, const char *filePath, const char *fileName, unsigned int remoteFileSize)
+{
+    (void)remoteFileSize;
+    return ftp_transfer(deviceName, filePath, fileName, 1);
+}
+
+int GARSAVEL_BT_OBEX_FTP_TransferInProgress(void)
+{
+    enter();
+    int result = transferRunning ? LRDBTERR_API_TRANSFER_IN_PROGRESS : LRDBTERR_SUCCESS;
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_OBEX_FTP_GetDirectory(const char *deviceName, const char *remotePath, BT_CALLBACK callback, unsigned int parameter)
+{
+    STORED_DEVICE *device;
+    PEER *peer;
+    char name[NAME_LEN + 1], relative[PATH_LEN];
+    BT_FTP_DIRECTORY_RESULT listing;
+    enter();
+    int result = obex_peer(deviceName, SERVICE_OBEXFileTransfer, &device, &peer);
+    if (result == LRDBTERR_SUCCESS) {
+        take_name(name, remotePath);
+        if (name[0] == 0)
+            strcpy(relative, device->ftpFolder);
+        else if (!sub_folder(peer->folder, device->ftpFolder, name, relative))
+            result = LRDBTERR_API_SET_DIRECTORY_FAILED;
+    }
+    if (result == LRDBTERR_SUCCESS) {
+        list_folder(peer->folder, relative, &listing);
+        start_delivery(callback, parameter, sizeof(listing), 10, NULL, &listing);
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_OBEX_FTP_SetDirectory(const char *deviceName, const char *remotePath)
+{
+    STORED_DEVICE *device;
+    PEER *peer;
+    char name[NAME_LEN + 1], relative[PATH_LEN];
+    enter();
+    int result = obex_peer(deviceName, SERVICE_OBEXFileTransfer, &device, &peer);
+    if (result == LRDBTERR_SUCCESS) {
+        take_name(name, remotePath);
+        char *slash = strrchr(device->ftpFolder, '/');
+        if (strcmp(name, "..") == 0 && device->ftpFolder[0] == 0)
+            result = LRDBTERR_API_SET_DIRECTORY_FAILED;
+        else if (strcmp(name, "..") == 0)
+            *(slash ? slash : device->ftpFolder) = 0;
+        else if (sub_folder(peer->folder, device->ftpFolder, name, relative))
+            strcpy(device->ftpFolder, relative);
+        else
+            result = LRDBTERR_API_SET_DIRECTORY_FAILED;
+    }
+    leave();
+    return result;
+}
+
+int GARSAVEL_BT_OBEX_FTP_SetRootDirectory(const char *deviceName)
+{
+    STORED_DEVICE *device;
+    PEER *peer;
+    enter();
+    int result = obex_peer(deviceName, SERVICE_OBEXFileTransfer, &device, &peer);
+    if (result == LRDBTERR_SUCCESS)
+        device->ftpFolder[0] = 0;
     leave();
     return result;
 }
