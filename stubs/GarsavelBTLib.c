@@ -421,7 +421,8 @@ static void start_thread(void *(*run)(void *), void *argument)
     pthread_attr_destroy(&attributes);
 }
 
-/* Hands a record to a callback on a new detached thread, after delayMs. */
+/* Hands a record to a callback on a new detached thread, after delayMs. A caller holding the state
+   lock may still set id and mode on the delivery it returns: prepare reads them under that lock. */
 static DELIVERY *start_delivery(BT_CALLBACK callback, unsigned int parameter, size_t size, unsigned int delayMs,
                                 int (*prepare)(DELIVERY *), const void *record)
 {
@@ -532,28 +533,27 @@ int GARSAVEL_BT_SetPairableIOControl(int mode)
     return LRDBTERR_SUCCESS;
 }
 
-int GARSAVEL_BT_EnableBluetooth(void)
+/* Sets a flag of the adapter; unchanged is the result when it held that value already. */
+static int set_flag(int *flag, int value, int unchanged)
 {
-    int result = LRDBTERR_BT_SBT_SERVICE_ENABLED_ALREADY;
+    int result = unchanged;
     enter();
-    if (!bluetoothEnabled) {
-        bluetoothEnabled = 1;
+    if (*flag != value) {
+        *flag = value;
         result = LRDBTERR_SUCCESS;
     }
     leave();
     return result;
 }
 
+int GARSAVEL_BT_EnableBluetooth(void)
+{
+    return set_flag(&bluetoothEnabled, 1, LRDBTERR_BT_SBT_SERVICE_ENABLED_ALREADY);
+}
+
 int GARSAVEL_BT_DisableBluetooth(void)
 {
-    int result = LRDBTERR_BT_SBT_SERVICE_DISABLED_ALREADY;
-    enter();
-    if (bluetoothEnabled) {
-        bluetoothEnabled = 0;
-        result = LRDBTERR_SUCCESS;
-    }
-    leave();
-    return result;
+    return set_flag(&bluetoothEnabled, 0, LRDBTERR_BT_SBT_SERVICE_DISABLED_ALREADY);
 }
 
 int GARSAVEL_BT_IsBluetoothEnabled(void)
@@ -566,26 +566,12 @@ int GARSAVEL_BT_IsBluetoothEnabled(void)
 
 int GARSAVEL_BT_RegisterWithStack(void)
 {
-    int result = LRDBTERR_API_STACK_ALREADY_OPEN;
-    enter();
-    if (!registeredWithStack) {
-        registeredWithStack = 1;
-        result = LRDBTERR_SUCCESS;
-    }
-    leave();
-    return result;
+    return set_flag(&registeredWithStack, 1, LRDBTERR_API_STACK_ALREADY_OPEN);
 }
 
 int GARSAVEL_BT_DeregisterWithStack(void)
 {
-    int result = LRDBTERR_SDK_SOR_NOT_REGISTERED_WITH_SERVICE;
-    enter();
-    if (registeredWithStack) {
-        registeredWithStack = 0;
-        result = LRDBTERR_SUCCESS;
-    }
-    leave();
-    return result;
+    return set_flag(&registeredWithStack, 0, LRDBTERR_SDK_SOR_NOT_REGISTERED_WITH_SERVICE);
 }
 
 int GARSAVEL_BT_GetLocalDeviceStatus(unsigned char *status)
