@@ -500,37 +500,32 @@ int GARSAVEL_BT_GetLocalDeviceClass(BT_DEVICE_CLASS *deviceClass)
     return LRDBTERR_SUCCESS;
 }
 
-int GARSAVEL_BT_SetDiscoverability(int mode, unsigned long long timeout)
+/* Keeps a radio mode that its call found valid. */
+static int keep_mode(int *slot, int mode, int valid)
 {
-    int valid = mode == 0
-        || (mode == 1 && timeout >= 31 && timeout <= 60)
-        || (mode == 2 && (timeout == 0 || (timeout >= 31 && timeout <= 86400)));
     if (!valid)
         return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
     enter();
-    discoverableMode = mode;
+    *slot = mode;
     leave();
     return LRDBTERR_SUCCESS;
+}
+
+int GARSAVEL_BT_SetDiscoverability(int mode, unsigned long long timeout)
+{
+    return keep_mode(&discoverableMode, mode, mode == 0
+        || (mode == 1 && timeout >= 31 && timeout <= 60)
+        || (mode == 2 && (timeout == 0 || (timeout >= 31 && timeout <= 86400))));
 }
 
 int GARSAVEL_BT_SetConnectability(int mode)
 {
-    if (mode < 0 || mode > 1)
-        return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
-    enter();
-    connectableMode = mode;
-    leave();
-    return LRDBTERR_SUCCESS;
+    return keep_mode(&connectableMode, mode, mode >= 0 && mode <= 1);
 }
 
 int GARSAVEL_BT_SetPairableIOControl(int mode)
 {
-    if (mode < 0 || mode > 4)
-        return LRDBTERR_API_BTGAP_INVALID_PARAMETER;
-    enter();
-    pairableMode = mode;
-    leave();
-    return LRDBTERR_SUCCESS;
+    return keep_mode(&pairableMode, mode, mode >= 0 && mode <= 4);
 }
 
 /* Sets a flag of the adapter; unchanged is the result when it held that value already. */
