@@ -101,7 +101,7 @@ namespace Taldavia.Bluetooth
         /// </summary>
         public const int BT_INQUIRY_RESULT_SIZE = 1036;
 
-        public const int BT_REMOTE_DEVICE_STATUS_SIZE = 2869;
+        public const int BT_REMOTE_DEVICE_STATUS_SIZE = 2872;
 
         /// <summary>
         /// Native device record size: 255 + 8 + 1 + 4 + 4 + 4 + 20 = 296.
@@ -981,8 +981,8 @@ namespace Taldavia.Bluetooth
                 marshal_inquiry_result.numDevices = BitConverter.ToUInt32(results, 0);
                 marshal_inquiry_result.inquiryComplete = BitConverter.ToUInt32(results, 4);
 
-                results = new byte[BT_SDK_NUM_DEVICES * 1036];
-                Marshal.Copy(inquiry_results, results, 0, BT_SDK_NUM_DEVICES * 1036);
+                results = new byte[8 + BT_SDK_NUM_DEVICES * 1036];
+                Marshal.Copy(inquiry_results, results, 0, 8 + BT_SDK_NUM_DEVICES * 1036);
 
                 if (marshal_inquiry_result.numDevices > 0)
                 {
@@ -1599,6 +1599,7 @@ namespace Taldavia.Bluetooth
             int portIdPosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 2);
             int serviceTypePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 3);
             int serviceNamePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4);
+            int reservedPosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4) + BT_SDK_DEVICE_NAME_LEN + 1;
             // 255 + 255 + 16 + 16 + 1 = 543 bytes, one byte short of the 544-byte record used
             // elsewhere.
             int totalSize = BT_FILEPATH_LENGTH + BT_SDK_DEVICE_NAME_LEN + (sizeof(uint) * 4) + BT_SERVICE_RESERVED * sizeof(uint) + 1;
@@ -1622,7 +1623,7 @@ namespace Taldavia.Bluetooth
 
             if (serviceConfiguration.reserved != null)
             {
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, (sizeof(uint) * 3) + serviceConfiguration.filePath.Length + serviceConfiguration.serviceName.Length, serviceConfiguration.reserved.Length);
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, reservedPosition, serviceConfiguration.reserved.Length);
             }
             
             LRDBTERR errNum = GARSAVEL_BT_ModifyLocalServiceByName(byteServiceName, configBuffer);

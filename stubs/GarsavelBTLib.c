@@ -753,7 +753,9 @@ int GARSAVEL_BT_GetAllDevices(BT_DEVICE *records, unsigned int *count)
 int GARSAVEL_BT_AddDevice(const BT_DEVICE *record)
 {
     BT_DEVICE stored = *record;
-    take_name(stored.name, record->name);
+    char field[NAME_LEN + 1];
+    take_name(field, record->name);
+    memcpy(stored.name, field, NAME_LEN);
     enter();
     int result = check_device(&stored, NULL);
     if (result == LRDBTERR_SUCCESS && numDevices == NUM_DEVICES)
@@ -770,7 +772,9 @@ int GARSAVEL_BT_ModifyDevice(const char *name, const BT_DEVICE *record)
 {
     int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
     BT_DEVICE stored = *record;
-    take_name(stored.name, record->name);
+    char field[NAME_LEN + 1];
+    take_name(field, record->name);
+    memcpy(stored.name, field, NAME_LEN);
     enter();
     STORED_DEVICE *device = find_device(name);
     if (device)
@@ -1366,16 +1370,13 @@ int GARSAVEL_BT_DeregisterConnectionStatus(void)
     return result;
 }
 
-/* SDKBT passes a 2869-byte buffer: the status is built whole and copied that far. */
-int GARSAVEL_BT_GetRemoteDeviceStatus(const char *deviceName, unsigned char *status)
+int GARSAVEL_BT_GetRemoteDeviceStatus(const char *deviceName, BT_REMOTE_DEVICE_STATUS *status)
 {
     int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
-    BT_REMOTE_DEVICE_STATUS whole;
     enter();
     STORED_DEVICE *device = find_device(deviceName);
     if (device) {
-        remote_status(device, &whole);
-        memcpy(status, &whole, 2869);
+        remote_status(device, status);
         result = LRDBTERR_SUCCESS;
     }
     leave();

@@ -112,13 +112,13 @@ namespace Taldavia.Bluetooth.Tests
         public void AddressStringGoesToBytesAndBack()
         {
             BT_ADDRESS address = new BT_ADDRESS();
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StrToBdAddr("00:1a:7D:DA:71:13", ref address));
-            Assert.Equal(new byte[] { 0x00, 0x1A, 0x7D, 0xDA, 0x71, 0x13 }, address.address);
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StrToBdAddr("5c:1a:7D:DA:71:13", ref address));
+            Assert.Equal(new byte[] { 0x5C, 0x1A, 0x7D, 0xDA, 0x71, 0x13 }, address.address);
             Assert.Equal(new byte[2], address.reserved);
 
             string text = "";
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_BdAddrToStr(address, ref text));
-            Assert.Equal("00:1A:7D:DA:71:13", text.TrimEnd('\0'));
+            Assert.Equal("5C:1A:7D:DA:71:13", text.TrimEnd('\0'));
         }
 
         [Fact]

@@ -124,7 +124,10 @@ namespace Taldavia.Bluetooth.Tests
         [Fact]
         public void SerialPortServerIsAddedStartedStoppedAndRemoved()
         {
-            BT_SERVICE server = Service("Console", BT_SERVICE_TYPE.SERVICE_SerialPort, 5);
+            // A 70-character name and a 200-character path: the record is modified and read back whole.
+            string console = "Console of the workshop bench, kept for the long-running serial logger";
+            BT_SERVICE server = Service(console, BT_SERVICE_TYPE.SERVICE_SerialPort, 5);
+            server.filePath = "/var/spool/bench/" + new string('p', 183);
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddSerialPortServer(ref server));
             GARSAVEL_BT_AddVirtualCOMPort(6);
             try
@@ -133,23 +136,23 @@ namespace Taldavia.Bluetooth.Tests
                 uint count = (uint)services.Length;
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllLocalServices(ref services, ref count));
                 Assert.Equal(1u, count);
-                Assert.Equal("Console", services[0].serviceName);
+                Assert.Equal(console, services[0].serviceName);
 
                 BT_SERVICE read = new BT_SERVICE();
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceByName("Console", ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceByName(console, ref read));
                 Assert.Equal(5u, read.portID);
                 BT_MODULE_STATE state = BT_MODULE_STATE.STATE_CONNECTED;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceState("Console", ref state));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetLocalServiceState(console, ref state));
                 Assert.Equal(BT_MODULE_STATE.STATE_DOWN, state);
 
                 read.portID = 6;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyLocalServiceByName("Console", ref read));
-                GARSAVEL_BT_GetLocalServiceByName("Console", ref read);
-                Assert.Equal(6u, read.portID);
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyLocalServiceByName(console, ref read));
+                GARSAVEL_BT_GetLocalServiceByName(console, ref read);
+                Assert.Equal((6u, console, server.filePath), (read.portID, read.serviceName, read.filePath));
 
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StartServerByName("Console"));
-                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED, GARSAVEL_BT_StartServerByName("Console"));
-                GARSAVEL_BT_GetLocalServiceState("Console", ref state);
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StartServerByName(console));
+                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED, GARSAVEL_BT_StartServerByName(console));
+                GARSAVEL_BT_GetLocalServiceState(console, ref state);
                 Assert.Equal(BT_MODULE_STATE.STATE_NOT_CONNECTED, state);
                 BT_SERIAL_INFO[] serial = new BT_SERIAL_INFO[1];
                 count = 1;
@@ -157,17 +160,17 @@ namespace Taldavia.Bluetooth.Tests
                 Assert.Equal(1u, serial[0].inUse);
                 Assert.Equal(LRDBTERR.LRDBTERR_API_COM_PORT_IN_USE, GARSAVEL_BT_RemoveVirtualCOMPort(6));
 
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StopServerByName("Console"));
-                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_NOT_INITIALIZED, GARSAVEL_BT_StopServerByName("Console"));
-                GARSAVEL_BT_GetLocalServiceState("Console", ref state);
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StopServerByName(console));
+                Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_NOT_INITIALIZED, GARSAVEL_BT_StopServerByName(console));
+                GARSAVEL_BT_GetLocalServiceState(console, ref state);
                 Assert.Equal(BT_MODULE_STATE.STATE_DOWN, state);
             }
             finally
             {
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_RemoveSerialPortServer("Console"));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_RemoveSerialPortServer(console));
                 GARSAVEL_BT_RemoveVirtualCOMPort(6);
             }
-            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_NAME_INVALID, GARSAVEL_BT_StartServerByName("Console"));
+            Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_NAME_INVALID, GARSAVEL_BT_StartServerByName(console));
         }
 
         [Fact]

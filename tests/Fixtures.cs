@@ -8,7 +8,7 @@ namespace Taldavia.Bluetooth.Tests
     /// </summary>
     internal static class Fixtures
     {
-        internal const string PhoneAddress = "00:1A:7D:DA:71:13";
+        internal const string PhoneAddress = "5C:F3:70:81:22:4B";
 
         internal static BT_ADDRESS Address(string text)
         {

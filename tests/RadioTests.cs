@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 using static Taldavia.Bluetooth.SDKBT;
@@ -14,13 +16,16 @@ namespace Taldavia.Bluetooth.Tests
 
         public RadioTests()
         {
-            WritePeers(
+            // Thirty devices in range, the most an inquiry delivers.
+            WritePeers(new[] {
                 "# address;name;class;rssi;services;folder",
                 PhoneAddress + ";Phone;5A020C;-58;1101,1105,1106;phone",
-                "00:02:5B:00:A5:A5;Headset;240404;-71;1108;",
-                "00:02:5B:00:A5:A6;Watch;000704;-64;1101,1105;",
-                "00:02:5B:00:A5:A7;Keyboard;002540;-40;1124;",
-                "00:02:5B:00:A5:A8;Printer;040680;-66;1118;");
+                "A4:C1:38:5B:E2:A5;Headset;240404;-71;1108;",
+                "A4:C1:38:5B:E2:A6;Watch;000704;-64;1101,1105;",
+                "A4:C1:38:5B:E2:A7;Keyboard;002540;-40;1124;",
+                "A4:C1:38:5B:E2:A8;Printer;040680;-66;1118;" }
+                .Concat(Enumerable.Range(6, 25).Select(n => $"A4:C1:38:5B:F1:{n + 0x10:X2};Greenhouse sensor {n} on the north bench;1F0500;-80;1101;"))
+                .ToArray());
         }
 
         public void Dispose()
@@ -46,7 +51,7 @@ namespace Taldavia.Bluetooth.Tests
         public void InquiryDeliversThePeersAsTheModeAsks()
         {
             BT_INQUIRY_RESULTS found = Inquire(BT_INQUIRY_MODE.INQUIRY_RSSI);
-            Assert.Equal((5u, 1u), (found.numDevices, found.inquiryComplete));
+            Assert.Equal((30u, 1u), (found.numDevices, found.inquiryComplete));
             BT_INQUIRY_RESULT phone = found.results[0];
             Assert.Equal("Phone", phone.deviceName);
             Assert.Equal(Address(PhoneAddress).address, phone.deviceAddress.address);
@@ -60,9 +65,12 @@ namespace Taldavia.Bluetooth.Tests
 
             Assert.Equal(0, Inquire(BT_INQUIRY_MODE.INQUIRY_STANDARD).results[0].RSSI);
 
-            phone = Inquire(BT_INQUIRY_MODE.INQUIRY_EXTENDED).results[0];
+            found = Inquire(BT_INQUIRY_MODE.INQUIRY_EXTENDED);
+            phone = found.results[0];
             Assert.Equal(-58, phone.RSSI);
             Assert.Equal(new byte[] { 6, 0x09, (byte)'P', (byte)'h', (byte)'o', (byte)'n', (byte)'e', 0 }, phone.extendedInquiryResponseData.extendedInquiryResponseData[..8]);
+            byte[] last = Encoding.ASCII.GetBytes("Greenhouse sensor 30 on the north bench");
+            Assert.Equal(new byte[] { (byte)(last.Length + 1), 0x09 }.Concat(last).Append((byte)0), found.results[29].extendedInquiryResponseData.extendedInquiryResponseData[..(last.Length + 3)]);
         }
 
         [Fact]
@@ -99,7 +107,7 @@ namespace Taldavia.Bluetooth.Tests
         public void BondingByAddressDeliversThePeersRecord()
         {
             BlockingCollection<BT_BONDING_RESULT> delivered = new BlockingCollection<BT_BONDING_RESULT>();
-            BT_ADDRESS headset = Address("00:02:5B:00:A5:A5");
+            BT_ADDRESS headset = Address("A4:C1:38:5B:E2:A5");
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_BondingStartBDADDR(headset, (result, parameter) => delivered.Add(result), 0));
             BT_BONDING_RESULT bonded = AwaitBonding(delivered);
             Assert.Equal("Headset", bonded.btDevice.deviceName.TrimEnd('\0'));
@@ -112,7 +120,7 @@ namespace Taldavia.Bluetooth.Tests
         [Fact]
         public void BondingByNameDecodesEveryField()
         {
-            BT_DEVICE watch = Device("My Watch", "00:02:5B:00:A5:A6");
+            BT_DEVICE watch = Device("My Watch", "A4:C1:38:5B:E2:A6");
             GARSAVEL_BT_AddDevice(ref watch);
             try
             {
@@ -133,7 +141,7 @@ namespace Taldavia.Bluetooth.Tests
         [Fact]
         public void PendingBondingIsCancelled()
         {
-            BT_DEVICE printer = Device("Printer", "00:02:5B:00:A5:A8");
+            BT_DEVICE printer = Device("Printer", "A4:C1:38:5B:E2:A8");
             GARSAVEL_BT_AddDevice(ref printer);
             try
             {
@@ -192,9 +200,38 @@ namespace Taldavia.Bluetooth.Tests
         }
 
         [Fact]
+        public void RemoteStatusDecodesAllTenConnections()
+        {
+            string[] uuids = { "1101", "1102", "1104", "1105", "1106", "1107", "1108", "1109", "110A", "110B" };
+            WritePeers(PhoneAddress + ";Phone;5A020C;-58;" + string.Join(",", uuids) + ";phone");
+            BT_DEVICE phone = Device("Phone", PhoneAddress);
+            GARSAVEL_BT_AddDevice(ref phone);
+            try
+            {
+                string[] names = new string[BT_SDK_NUM_CONNECTIONS];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    names[i] = $"Channel {i} " + new string('x', 240);
+                    BT_SERVICE service = Service(names[i], (BT_SERVICE_TYPE)Convert.ToInt32(uuids[i], 16), (uint)i + 1);
+                    GARSAVEL_BT_AddRemoteService("Phone", ref service);
+                    Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ServiceConnect("Phone", names[i]));
+                }
+                BT_REMOTE_DEVICE_STATUS status = new BT_REMOTE_DEVICE_STATUS();
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteDeviceStatus("Phone", ref status));
+                Assert.Equal((uint)BT_SDK_NUM_CONNECTIONS, status.numConnections);
+                Assert.Equal(names, status.connectedService);
+                Assert.Equal(Enumerable.Repeat(1u, BT_SDK_NUM_CONNECTIONS), status.isInitiatedConnection);
+            }
+            finally
+            {
+                GARSAVEL_BT_DeleteDevice("Phone");
+            }
+        }
+
+        [Fact]
         public void BondingResultSurvivesACollectionBeforeItArrives()
         {
-            BT_DEVICE keyboard = Device("Keyboard", "00:02:5B:00:A5:A7");
+            BT_DEVICE keyboard = Device("Keyboard", "A4:C1:38:5B:E2:A7");
             GARSAVEL_BT_AddDevice(ref keyboard);
             try
             {
