@@ -271,6 +271,14 @@ static void take_name(char *field, const char *name)
         memcpy(field, name, strnlen(name, NAME_LEN));
 }
 
+/* Copies an incoming name into a record's 255-byte field, which has no room for take_name's NUL. */
+static void take_field(char *field, const char *name)
+{
+    char taken[NAME_LEN + 1];
+    take_name(taken, name);
+    memcpy(field, taken, NAME_LEN);
+}
+
 static int same_name(const char *field, const char *name)
 {
     char a[NAME_LEN + 1], b[NAME_LEN + 1];
@@ -705,11 +713,9 @@ static int check_service(const BT_SERVICE *services, int count, const BT_SERVICE
 
 static void store_service(BT_SERVICE *stored, const void *record, size_t size)
 {
-    char name[NAME_LEN + 1];
     memset(stored, 0, sizeof(*stored));
     memcpy(stored, record, size);
-    take_name(name, stored->serviceName);
-    memcpy(stored->serviceName, name, NAME_LEN);
+    take_field(stored->serviceName, stored->serviceName);
 }
 
 static void read_device(const STORED_DEVICE *device, BT_DEVICE *record)
@@ -753,9 +759,7 @@ int GARSAVEL_BT_GetAllDevices(BT_DEVICE *records, unsigned int *count)
 int GARSAVEL_BT_AddDevice(const BT_DEVICE *record)
 {
     BT_DEVICE stored = *record;
-    char field[NAME_LEN + 1];
-    take_name(field, record->name);
-    memcpy(stored.name, field, NAME_LEN);
+    take_field(stored.name, record->name);
     enter();
     int result = check_device(&stored, NULL);
     if (result == LRDBTERR_SUCCESS && numDevices == NUM_DEVICES)
@@ -772,9 +776,7 @@ int GARSAVEL_BT_ModifyDevice(const char *name, const BT_DEVICE *record)
 {
     int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
     BT_DEVICE stored = *record;
-    char field[NAME_LEN + 1];
-    take_name(field, record->name);
-    memcpy(stored.name, field, NAME_LEN);
+    take_field(stored.name, record->name);
     enter();
     STORED_DEVICE *device = find_device(name);
     if (device)
