@@ -922,8 +922,8 @@ namespace Taldavia.Bluetooth
 
         #region [Function Implementation]
         /// <summary>
-        /// Sets the local name. The encoded UTF-8 bytes replace the cleared buffer, so the native
-        /// side gets exactly the name's bytes.
+        /// Sets the local name. Its UTF-8 bytes go into the cleared 256-byte buffer, so the native
+        /// side gets them NUL-terminated.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_SetLocalDeviceName(string newDeviceName)
         {
@@ -934,7 +934,7 @@ namespace Taldavia.Bluetooth
             sName = newDeviceName;
 
             Array.Clear(byteName, 0, byteName.Length);
-            byteName = Encoding.UTF8.GetBytes(sName);
+            Encoding.UTF8.GetBytes(sName, 0, sName.Length, byteName, 0);
 
             errNum = GARSAVEL_BT_SetLocalDeviceName(
                 byteName);
@@ -994,7 +994,7 @@ namespace Taldavia.Bluetooth
                         // 255..260, address reserved 261..262, device class 263..266,
                         // numSDPResults 268, SDP entries from 272, RSSI 792, extended inquiry data
                         // 796..1035. Byte 267 is alignment padding before the uint.
-                        marshal_inquiry_result.results[i].deviceName = Encoding.ASCII.GetString(results, offset, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                        marshal_inquiry_result.results[i].deviceName = Encoding.UTF8.GetString(results, offset, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
                         marshal_inquiry_result.results[i].deviceAddress.address = new byte[6];
                         marshal_inquiry_result.results[i].deviceAddress.reserved = new byte[2];
                         Array.Copy(results, offset + 255, marshal_inquiry_result.results[i].deviceAddress.address, 0, 6);
@@ -1251,9 +1251,7 @@ namespace Taldavia.Bluetooth
 
             byte []   byteName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(byteName, 0, byteName.Length);
-            // GetBytes returns a new array sized to the name, so the 255-byte buffer allocated
-            // above is discarded and the native side receives exactly the encoded bytes.
-            byteName = Encoding.UTF8.GetBytes(deviceName);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteName, 0);
 
             errNum = GARSAVEL_BT_BondingStartDeviceName(
                 byteName, 
@@ -1293,7 +1291,7 @@ namespace Taldavia.Bluetooth
             LRDBTERR errNum;
             byte[]    byteName = new byte[255];
             Array.Clear(byteName, 0, 255);
-            byteName = Encoding.UTF8.GetBytes(deviceName);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteName, 0);
 
             errNum = GARSAVEL_BT_BondingCancelDeviceName(
                 byteName);
@@ -1321,12 +1319,11 @@ namespace Taldavia.Bluetooth
             Array.Clear(byteSrcPath, 0, BT_FILEPATH_LENGTH);
             Array.Clear(byteFileName, 0, BT_SDK_FILE_NAME_LEN);
             
-            // The copy length is the string's character count. ASCII encoding gives one byte per
-            // character, so the counts match. A string longer than its buffer makes Array.Copy
-            // throw, and a null string throws before the native call.
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDevice, deviceName.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(filePath), byteSrcPath, filePath.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(fileName), byteFileName, fileName.Length);
+            // Each string is UTF-8. One longer than its buffer throws, and a null string throws
+            // before the native call.
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDevice, 0);
+            Encoding.UTF8.GetBytes(filePath, 0, filePath.Length, byteSrcPath, 0);
+            Encoding.UTF8.GetBytes(fileName, 0, fileName.Length, byteFileName, 0);
 
             errNum = GARSAVEL_BT_OBEX_Push(
                 byteDevice, 
@@ -1353,9 +1350,9 @@ namespace Taldavia.Bluetooth
             Array.Clear(byteSrcPath, 0, BT_FILEPATH_LENGTH);
             Array.Clear(byteFileName, 0, BT_SDK_FILE_NAME_LEN);
 
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDestPath, deviceName.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(filePath), byteSrcPath, filePath.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(fileName), byteFileName, fileName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDestPath, 0);
+            Encoding.UTF8.GetBytes(filePath, 0, filePath.Length, byteSrcPath, 0);
+            Encoding.UTF8.GetBytes(fileName, 0, fileName.Length, byteFileName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_OBEX_FTP_Push(
                 byteDestPath,
@@ -1441,9 +1438,9 @@ namespace Taldavia.Bluetooth
             Array.Clear(byteRemotePath, 0, BT_FILEPATH_LENGTH);
 
             if (deviceName != null)
-                Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
+                Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
             if (remotePath != null)
-                Array.Copy(Encoding.ASCII.GetBytes(remotePath), byteRemotePath, remotePath.Length);
+                Encoding.UTF8.GetBytes(remotePath, 0, remotePath.Length, byteRemotePath, 0);
 
             // Single static slot. A newer request replaces the callback for any earlier listing
             // still pending.
@@ -1472,8 +1469,8 @@ namespace Taldavia.Bluetooth
             Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
             Array.Clear(byteRemotePath, 0, BT_FILEPATH_LENGTH);
 
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(remotePath), byteRemotePath, remotePath.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
+            Encoding.UTF8.GetBytes(remotePath, 0, remotePath.Length, byteRemotePath, 0);
             
             LRDBTERR errNum = GARSAVEL_BT_OBEX_FTP_SetDirectory(
                 byteDeviceName, 
@@ -1491,7 +1488,7 @@ namespace Taldavia.Bluetooth
 
             Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
 
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_OBEX_FTP_SetRootDirectory(
                 byteDeviceName
@@ -1518,9 +1515,9 @@ namespace Taldavia.Bluetooth
             Array.Clear(byteLocDirPath, 0, BT_FILEPATH_LENGTH);
             Array.Clear(byteLocFileName, 0, BT_SDK_FILE_NAME_LEN);
 
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(filePath), byteLocDirPath, filePath.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(fileName), byteLocFileName, fileName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
+            Encoding.UTF8.GetBytes(filePath, 0, filePath.Length, byteLocDirPath, 0);
+            Encoding.UTF8.GetBytes(fileName, 0, fileName.Length, byteLocFileName, 0);
             LRDBTERR errNum = GARSAVEL_BT_OBEX_FTP_Pull(
                 byteDeviceName, 
                 byteLocDirPath, 
@@ -1567,7 +1564,7 @@ namespace Taldavia.Bluetooth
             {
                 services[i / serviceSize].autoConnect           = BitConverter.ToUInt32(marshal_results, i);
                 services[i / serviceSize].isEnabled             = BitConverter.ToUInt32(marshal_results, i + isEnabledPosition);
-                services[i / serviceSize].filePath              = Encoding.ASCII.GetString(marshal_results, i + filePathPostion, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                services[i / serviceSize].filePath              = Encoding.UTF8.GetString(marshal_results, i + filePathPostion, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
                 services[i / serviceSize].portID                = BitConverter.ToUInt32(marshal_results, i + portIdPosition);
                 services[i / serviceSize].serviceType           = (BT_SERVICE_TYPE)BitConverter.ToInt32(marshal_results, i + serviceTypePosition);
                 services[i / serviceSize].serviceName           = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
@@ -1591,7 +1588,7 @@ namespace Taldavia.Bluetooth
             byte[] byteServiceName = new byte[BT_SDK_DEVICE_NAME_LEN];
 
             Array.Clear(byteServiceName, 0, byteServiceName.Length);
-            Array.Copy(Encoding.ASCII.GetBytes(serviceName), byteServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
 
             int autoConnectPosition = 0;
             int isEnabledPostion = sizeof(uint);
@@ -1600,9 +1597,8 @@ namespace Taldavia.Bluetooth
             int serviceTypePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 3);
             int serviceNamePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4);
             int reservedPosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4) + BT_SDK_DEVICE_NAME_LEN + 1;
-            // 255 + 255 + 16 + 16 + 1 = 543 bytes, one byte short of the 544-byte record used
-            // elsewhere.
-            int totalSize = BT_FILEPATH_LENGTH + BT_SDK_DEVICE_NAME_LEN + (sizeof(uint) * 4) + BT_SERVICE_RESERVED * sizeof(uint) + 1;
+            // 255 + 255 + 16 + 16 + 2 = 544 bytes, the service record used elsewhere.
+            int totalSize = BT_FILEPATH_LENGTH + BT_SDK_DEVICE_NAME_LEN + (sizeof(uint) * 4) + BT_SERVICE_RESERVED * sizeof(uint) + 2;
 
             byte[] configBuffer = new byte[totalSize];
             Array.Clear(configBuffer, 0, configBuffer.Length);
@@ -1612,18 +1608,18 @@ namespace Taldavia.Bluetooth
             // A null file path or service name leaves that field zero-filled.
             if (serviceConfiguration.filePath != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.filePath), 0, configBuffer, sizeof(uint) + sizeof(uint), serviceConfiguration.filePath.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, configBuffer, sizeof(uint) + sizeof(uint));
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, configBuffer, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, configBuffer, serviceTypePosition, sizeof(uint));
             if (serviceConfiguration.serviceName != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.serviceName), 0, configBuffer, serviceNamePosition, serviceConfiguration.serviceName.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.serviceName, 0, serviceConfiguration.serviceName.Length, configBuffer, serviceNamePosition);
             }
 
             if (serviceConfiguration.reserved != null)
             {
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, reservedPosition, serviceConfiguration.reserved.Length);
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, reservedPosition, serviceConfiguration.reserved.Length * sizeof(uint));
             }
             
             LRDBTERR errNum = GARSAVEL_BT_ModifyLocalServiceByName(byteServiceName, configBuffer);
@@ -1672,13 +1668,12 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// The UTF-8 bytes are passed with no fixed-size buffer, exactly as long as the encoded
-        /// name.
+        /// The UTF-8 bytes are passed with no fixed-size buffer, followed by a NUL.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_StartServerByName(
             string serviceName)
         {
-            byte[] byteServiceName = Encoding.UTF8.GetBytes(serviceName);
+            byte[] byteServiceName = Encoding.UTF8.GetBytes(serviceName + "\0");
             LRDBTERR errNum = GARSAVEL_BT_StartServerByName(byteServiceName);
 
             return errNum;
@@ -1687,7 +1682,7 @@ namespace Taldavia.Bluetooth
         public static LRDBTERR GARSAVEL_BT_StopServerByName(
             string serviceName)
         {
-            byte[] byteServiceName = Encoding.UTF8.GetBytes(serviceName);
+            byte[] byteServiceName = Encoding.UTF8.GetBytes(serviceName + "\0");
             LRDBTERR    errNum = GARSAVEL_BT_StopServerByName(byteServiceName);
 
             return errNum;
@@ -1704,7 +1699,7 @@ namespace Taldavia.Bluetooth
             byte[] byteServiceName = new byte[BT_SDK_DEVICE_NAME_LEN];
 
             Array.Clear(byteServiceName, 0, byteServiceName.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), byteServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
 
             byte[] marshal_results = new byte[4];
             Array.Clear(marshal_results, 0, marshal_results.Length);
@@ -1728,7 +1723,7 @@ namespace Taldavia.Bluetooth
             byte[] byteServiceName = new byte[BT_SDK_DEVICE_NAME_LEN];
 
             Array.Clear(byteServiceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), byteServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             // 255 + 255 + 16 + 16 + 2 = 544 bytes, the same size as the service record.
             int totalSize = BT_FILEPATH_LENGTH + BT_SDK_DEVICE_NAME_LEN + (sizeof(uint) * 4) + BT_SERVICE_RESERVED * sizeof(uint) + 2;
@@ -1785,20 +1780,18 @@ namespace Taldavia.Bluetooth
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, configBuffer, isEnabledPosition, sizeof(uint));
             if (serviceConfiguration.filePath != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.filePath), 0, configBuffer, filePathPosition, serviceConfiguration.filePath.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, configBuffer, filePathPosition);
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, configBuffer, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, configBuffer, serviceTypePosition, sizeof(uint));
             if (serviceConfiguration.serviceName != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.serviceName), 0, configBuffer, serviceNamePosition, serviceConfiguration.serviceName.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.serviceName, 0, serviceConfiguration.serviceName.Length, configBuffer, serviceNamePosition);
             }
 
             if (serviceConfiguration.reserved != null)
             {
-                // Buffer.BlockCopy counts bytes, and reserved.Length counts uints. With four
-                // reserved uints only the first 4 bytes are copied.
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, reservedPosition, serviceConfiguration.reserved.Length); //changes uint[] to byte[]
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, configBuffer, reservedPosition, serviceConfiguration.reserved.Length * sizeof(uint)); //changes uint[] to byte[]
             }
 
 
@@ -1828,7 +1821,7 @@ namespace Taldavia.Bluetooth
 
             Array.Clear(byteServiceName, 0, BT_SDK_DEVICE_NAME_LEN);
 
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), byteServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_RemoveSerialPortServer(byteServiceName);
 
@@ -1971,7 +1964,7 @@ namespace Taldavia.Bluetooth
 
             byte[] byteDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
 
             byte[] marshal_results = new byte[Marshal.SizeOf(typeof(BT_DEVICE))];
             const int SIZE_OF_DEVICE_CONFIGURATION = sizeof(byte) * (BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED + BT_SDK_DEVICE_NAME_LEN) + sizeof(uint) + sizeof(uint) + sizeof(uint) + (sizeof(byte) * BT_DEVICE_RESERVED);
@@ -2048,7 +2041,7 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// Connects a service. Both names are ASCII-encoded into zero-filled 255-byte buffers.
+        /// Connects a service. Both names are UTF-8-encoded into zero-filled 255-byte buffers.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_ServiceConnect(
             string deviceName, 
@@ -2056,11 +2049,11 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] tempServiceName = new byte[BT_SDK_SERVICE_NAME_LEN];
             Array.Clear(tempServiceName, 0, BT_SDK_SERVICE_NAME_LEN);
-            Array.Copy(Encoding.ASCII.GetBytes(serviceName), tempServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, tempServiceName, 0);
             
             LRDBTERR errNum = GARSAVEL_BT_ServiceConnect(tempDeviceName, tempServiceName);
 
@@ -2074,11 +2067,11 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] tempServiceName = new byte[BT_SDK_SERVICE_NAME_LEN];
             Array.Clear(tempServiceName, 0, BT_SDK_SERVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), tempServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, tempServiceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_ServiceDisconnect(
                 tempDeviceName, 
@@ -2105,7 +2098,7 @@ namespace Taldavia.Bluetooth
 
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34; //size of all bytes for BT_SERVICE
             // Room for 20 records of 544 bytes. profiles must hold numberOfServices entries.
@@ -2139,7 +2132,7 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             int autoConnectPosition = 0;
@@ -2157,17 +2150,17 @@ namespace Taldavia.Bluetooth
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, marshal_results, isEnabledPosition, sizeof(uint));
             if (serviceConfiguration.filePath != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.filePath), 0, marshal_results, filePathPosition, serviceConfiguration.filePath.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, marshal_results, filePathPosition);
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, marshal_results, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, marshal_results, serviceTypePosition, sizeof(uint));
             if (serviceConfiguration.serviceName != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.serviceName), 0, marshal_results, serviceNamePosition, serviceConfiguration.serviceName.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.serviceName, 0, serviceConfiguration.serviceName.Length, marshal_results, serviceNamePosition);
             }
             if (serviceConfiguration.reserved != null)
             {
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length); //changes uint[] to byte[]
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length * sizeof(uint)); //changes uint[] to byte[]
             }
 
             LRDBTERR errNum = GARSAVEL_BT_AddRemoteService(tempDeviceName, marshal_results);
@@ -2184,11 +2177,11 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] tempServiceName = new byte[BT_SDK_SERVICE_NAME_LEN];
             Array.Clear(tempServiceName, 0, BT_SDK_SERVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), tempServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, tempServiceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_DeleteRemoteServiceByName(
                 tempDeviceName, 
@@ -2207,11 +2200,11 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] tempServiceName = new byte[BT_SDK_SERVICE_NAME_LEN];
             Array.Clear(tempServiceName, 0, BT_SDK_SERVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), tempServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, tempServiceName, 0);
 
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             int autoConnectPosition = 0;
@@ -2228,17 +2221,17 @@ namespace Taldavia.Bluetooth
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, marshal_results, isEnabledPosition, sizeof(uint));
             if (serviceConfiguration.filePath != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.filePath), 0, marshal_results, filePathPosition, serviceConfiguration.filePath.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, marshal_results, filePathPosition);
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, marshal_results, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, marshal_results, serviceTypePosition, sizeof(uint));
             if (serviceConfiguration.serviceName != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.serviceName), 0, marshal_results, serviceNamePosition, serviceConfiguration.serviceName.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.serviceName, 0, serviceConfiguration.serviceName.Length, marshal_results, serviceNamePosition);
             }
             if (serviceConfiguration.reserved != null)
             {
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length); //changes uint[] to byte[]
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length * sizeof(uint)); //changes uint[] to byte[]
             }
 
             LRDBTERR errNum = GARSAVEL_BT_ModifyRemoteServiceByName(
@@ -2258,7 +2251,7 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] marshal_results = new byte[sizeof(uint)];
             Array.Copy(BitConverter.GetBytes((uint)profileType), 0, marshal_results, 0, sizeof(uint));
@@ -2277,11 +2270,11 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             byte[] tempServiceName = new byte[BT_SDK_SERVICE_NAME_LEN];
             Array.Clear(tempServiceName, 0, BT_SDK_SERVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(serviceName), tempServiceName, serviceName.Length);
+            Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, tempServiceName, 0);
 
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             int autoConnectPosition = 0;
@@ -2298,17 +2291,17 @@ namespace Taldavia.Bluetooth
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, marshal_results, isEnabledPosition, sizeof(uint));
             if (serviceConfiguration.filePath != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.filePath), 0, marshal_results, filePathPosition, serviceConfiguration.filePath.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, marshal_results, filePathPosition);
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, marshal_results, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, marshal_results, serviceTypePosition, sizeof(uint));
             if (serviceConfiguration.serviceName != null)
             {
-                Array.Copy(Encoding.ASCII.GetBytes(serviceConfiguration.serviceName), 0, marshal_results, serviceNamePosition, serviceConfiguration.serviceName.Length);
+                Encoding.UTF8.GetBytes(serviceConfiguration.serviceName, 0, serviceConfiguration.serviceName.Length, marshal_results, serviceNamePosition);
             }
             if (serviceConfiguration.reserved != null)
             {
-                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length); //changes uint[] to byte[]
+                Buffer.BlockCopy(serviceConfiguration.reserved, 0, marshal_results, reservedPosition, serviceConfiguration.reserved.Length * sizeof(uint)); //changes uint[] to byte[]
             }
 
             LRDBTERR errNum = GARSAVEL_BT_GetRemoteServiceByName(
@@ -2342,7 +2335,7 @@ namespace Taldavia.Bluetooth
             LRDBTERR errNum;
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             errNum = GARSAVEL_BT_GetRemoteDeviceName(
                 deviceAddress, 
@@ -2365,7 +2358,7 @@ namespace Taldavia.Bluetooth
 
             byte[] byteDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), byteDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
 
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             int autoConnectPosition         = 0;
@@ -2406,7 +2399,7 @@ namespace Taldavia.Bluetooth
 
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.UTF8.GetBytes(deviceName), tempDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             errNum = GARSAVEL_BT_GetStoredRemoteDeviceName(
                 deviceAddress, 
@@ -2425,7 +2418,7 @@ namespace Taldavia.Bluetooth
         {
             byte[] byteDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            Array.Copy(Encoding.ASCII.GetBytes(deviceName), byteDeviceName, deviceName.Length);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
 
             byte[] marshal_results = new byte[BT_REMOTE_DEVICE_STATUS_SIZE];
             Array.Clear(marshal_results, 0, BT_REMOTE_DEVICE_STATUS_SIZE);
@@ -2532,8 +2525,7 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            // The lookup name is sent at its exact UTF-8 length, not in a 255-byte buffer.
-            tempDeviceName = Encoding.UTF8.GetBytes(deviceName);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             //Size is as follows deviceName, deviceAddress, reserved[2], autoConnect, numServices, deviceClass, reserved
             byte[] configBuffer = new byte[BT_DEVICE_SIZE];
@@ -2570,7 +2562,7 @@ namespace Taldavia.Bluetooth
         {
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
-            tempDeviceName = Encoding.UTF8.GetBytes(deviceName);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_DeleteDevice(
                 tempDeviceName);
@@ -2593,8 +2585,7 @@ namespace Taldavia.Bluetooth
             Array.Clear(tempRSSI, 0, sizeof(int));
             tempRSSI = BitConverter.GetBytes(RSSI);
 
-            // The device name goes to the native side at its exact UTF-8 length.
-            tempDeviceName = Encoding.UTF8.GetBytes(deviceName);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_GetRSSI(
                 tempDeviceName, 

@@ -711,10 +711,9 @@ static int check_service(const BT_SERVICE *services, int count, const BT_SERVICE
     return LRDBTERR_SUCCESS;
 }
 
-static void store_service(BT_SERVICE *stored, const void *record, size_t size)
+static void store_service(BT_SERVICE *stored, const BT_SERVICE *record)
 {
-    memset(stored, 0, sizeof(*stored));
-    memcpy(stored, record, size);
+    *stored = *record;
     take_field(stored->serviceName, stored->serviceName);
 }
 
@@ -820,7 +819,7 @@ int GARSAVEL_BT_AddRemoteService(const char *deviceName, const BT_SERVICE *recor
 {
     int result = LRDBTERR_BT_CONF_DEVICE_NAME_INVALID;
     BT_SERVICE service;
-    store_service(&service, record, sizeof(service));
+    store_service(&service, record);
     enter();
     STORED_DEVICE *device = find_device(deviceName);
     if (device)
@@ -894,7 +893,7 @@ int GARSAVEL_BT_ModifyRemoteServiceByName(const char *deviceName, const char *se
     STORED_DEVICE *device;
     BT_SERVICE *service;
     BT_SERVICE changed;
-    store_service(&changed, record, sizeof(changed));
+    store_service(&changed, record);
     enter();
     int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
     if (result == LRDBTERR_SUCCESS)
@@ -938,12 +937,12 @@ int GARSAVEL_BT_DeleteRemoteServiceByType(const char *deviceName, int serviceTyp
 
 /* ---- Local serial-port servers ---- */
 
-static int add_or_modify_local(const void *record, size_t size, const char *name)
+static int add_or_modify_local(const BT_SERVICE *record, const char *name)
 {
     BT_SERVICE service;
     BT_SERVICE *stored = NULL;
     int result = LRDBTERR_SUCCESS;
-    store_service(&service, record, size);
+    store_service(&service, record);
     enter();
     if (name) {
         stored = find_service(localServices, numLocalServices, name);
@@ -966,13 +965,12 @@ static int add_or_modify_local(const void *record, size_t size, const char *name
 
 int GARSAVEL_BT_AddSerialPortServer(const BT_SERVICE *record)
 {
-    return add_or_modify_local(record, sizeof(BT_SERVICE), NULL);
+    return add_or_modify_local(record, NULL);
 }
 
-/* SDKBT passes 543 bytes of the record here. */
-int GARSAVEL_BT_ModifyLocalServiceByName(const char *serviceName, const unsigned char *record)
+int GARSAVEL_BT_ModifyLocalServiceByName(const char *serviceName, const BT_SERVICE *record)
 {
-    return add_or_modify_local(record, 543, serviceName);
+    return add_or_modify_local(record, serviceName);
 }
 
 int GARSAVEL_BT_RemoveSerialPortServer(const char *serviceName)

@@ -17,7 +17,7 @@ namespace Taldavia.Bluetooth.Tests
         public void DeviceIsStoredReadModifiedAndDeleted()
         {
             uint before = NumDevices();
-            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            BT_DEVICE device = Device("Jörg's desk phone", PhoneAddress);
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddDevice(ref device));
             try
             {
@@ -25,25 +25,25 @@ namespace Taldavia.Bluetooth.Tests
                 Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_ALREADY_EXISTS, GARSAVEL_BT_AddDevice(ref device));
 
                 BT_DEVICE read = new BT_DEVICE();
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetDevice("Desk Phone", ref read));
-                Assert.Equal("Desk Phone", read.deviceName);
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetDevice("Jörg's desk phone", ref read));
+                Assert.Equal("Jörg's desk phone", read.deviceName);
                 Assert.Equal(device.deviceAddress.address, read.deviceAddress.address);
                 Assert.Equal(device.deviceClass, read.deviceClass);
                 Assert.Equal(1u, read.autoConnect);
 
-                BT_SERVICE service = Service("Serial", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
-                GARSAVEL_BT_AddRemoteService("Desk Phone", ref service);
+                BT_SERVICE service = Service("Série", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
+                GARSAVEL_BT_AddRemoteService("Jörg's desk phone", ref service);
                 BT_DEVICE[] all = new BT_DEVICE[BT_SDK_NUM_DEVICES];
                 uint count = (uint)all.Length;
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllDevices(ref all, ref count));
                 BT_DEVICE listed = all[..(int)count][^1];
-                Assert.Equal("Desk Phone", listed.deviceName);
+                Assert.Equal("Jörg's desk phone", listed.deviceName);
                 Assert.Equal(1u, listed.numServices);
 
                 device.deviceName = "Hall Phone";
                 device.autoConnect = 0;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyDevice("Desk Phone", ref device));
-                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_INVALID, GARSAVEL_BT_GetDevice("Desk Phone", ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyDevice("Jörg's desk phone", ref device));
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_NAME_INVALID, GARSAVEL_BT_GetDevice("Jörg's desk phone", ref read));
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetDevice("Hall Phone", ref read));
                 Assert.Equal(0u, read.autoConnect);
                 Assert.Equal(1u, read.numServices);
@@ -51,7 +51,7 @@ namespace Taldavia.Bluetooth.Tests
             }
             finally
             {
-                GARSAVEL_BT_DeleteDevice("Desk Phone");
+                GARSAVEL_BT_DeleteDevice("Jörg's desk phone");
                 GARSAVEL_BT_DeleteDevice("Hall Phone");
             }
             Assert.Equal(before, NumDevices());
@@ -60,64 +60,64 @@ namespace Taldavia.Bluetooth.Tests
         [Fact]
         public void StoredNameIsFoundByAddress()
         {
-            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            BT_DEVICE device = Device("Jörg's desk phone", PhoneAddress);
             GARSAVEL_BT_AddDevice(ref device);
             try
             {
                 string name = "";
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetStoredRemoteDeviceName(Address(PhoneAddress), ref name));
-                Assert.Equal("Desk Phone", name);
+                Assert.Equal("Jörg's desk phone", name);
                 Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_DEVICE_ADDRESS_DOESNT_EXIST, GARSAVEL_BT_GetStoredRemoteDeviceName(Address("00:00:00:00:00:01"), ref name));
             }
             finally
             {
-                GARSAVEL_BT_DeleteDevice("Desk Phone");
+                GARSAVEL_BT_DeleteDevice("Jörg's desk phone");
             }
         }
 
         [Fact]
         public void RemoteServicesAreAddedReadModifiedAndDeleted()
         {
-            BT_DEVICE device = Device("Desk Phone", PhoneAddress);
+            BT_DEVICE device = Device("Jörg's desk phone", PhoneAddress);
             GARSAVEL_BT_AddDevice(ref device);
             try
             {
-                BT_SERVICE serial = Service("Serial", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
+                BT_SERVICE serial = Service("Série", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
                 BT_SERVICE push = Service("Push", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, 0);
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref serial));
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref push));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Jörg's desk phone", ref serial));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddRemoteService("Jörg's desk phone", ref push));
                 BT_SERVICE pushAgain = Service("Push 2", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, 0);
-                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_EXISTS, GARSAVEL_BT_AddRemoteService("Desk Phone", ref pushAgain));
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_EXISTS, GARSAVEL_BT_AddRemoteService("Jörg's desk phone", ref pushAgain));
 
                 BT_SERVICE[] services = new BT_SERVICE[BT_SDK_NUM_SERVICES];
                 uint count = (uint)services.Length;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllRemoteServices("Desk Phone", ref services, ref count));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetAllRemoteServices("Jörg's desk phone", ref services, ref count));
                 Assert.Equal(2u, count);
-                Assert.Equal(new[] { "Serial", "Push" }, new[] { services[0].serviceName, services[1].serviceName });
+                Assert.Equal(new[] { "Série", "Push" }, new[] { services[0].serviceName, services[1].serviceName });
 
                 BT_SERVICE read = new BT_SERVICE();
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Desk Phone", "Serial", ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Jörg's desk phone", "Série", ref read));
                 Assert.Equal((BT_SERVICE_TYPE.SERVICE_SerialPort, 3u, 1u), (read.serviceType, read.portID, read.isEnabled));
                 read = new BT_SERVICE();
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByType("Jörg's desk phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush, ref read));
                 Assert.Equal("Push", read.serviceName);
 
-                serial.serviceName = "Serial B";
+                serial.serviceName = "Série B";
                 serial.portID = 4;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyRemoteServiceByName("Desk Phone", "Serial", serial));
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Desk Phone", "Serial B", ref read));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyRemoteServiceByName("Jörg's desk phone", "Série", serial));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteServiceByName("Jörg's desk phone", "Série B", ref read));
                 Assert.Equal(4u, read.portID);
 
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByName("Desk Phone", "Serial B"));
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
-                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID, GARSAVEL_BT_DeleteRemoteServiceByType("Desk Phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByName("Jörg's desk phone", "Série B"));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_DeleteRemoteServiceByType("Jörg's desk phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
+                Assert.Equal(LRDBTERR.LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID, GARSAVEL_BT_DeleteRemoteServiceByType("Jörg's desk phone", BT_SERVICE_TYPE.SERVICE_OBEXObjectPush));
                 count = (uint)services.Length;
-                GARSAVEL_BT_GetAllRemoteServices("Desk Phone", ref services, ref count);
+                GARSAVEL_BT_GetAllRemoteServices("Jörg's desk phone", ref services, ref count);
                 Assert.Equal(0u, count);
             }
             finally
             {
-                GARSAVEL_BT_DeleteDevice("Desk Phone");
+                GARSAVEL_BT_DeleteDevice("Jörg's desk phone");
             }
         }
 
@@ -125,9 +125,10 @@ namespace Taldavia.Bluetooth.Tests
         public void SerialPortServerIsAddedStartedStoppedAndRemoved()
         {
             // A 70-character name and a 200-character path: the record is modified and read back whole.
-            string console = "Console of the workshop bench, kept for the long-running serial logger";
+            string console = "Console of the Bäckerei bench, kept for the long-running serial logger";
             BT_SERVICE server = Service(console, BT_SERVICE_TYPE.SERVICE_SerialPort, 5);
-            server.filePath = "/var/spool/bench/" + new string('p', 183);
+            string path = "/var/spool/bänk/" + new string('p', 184);
+            server.filePath = path;
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_AddSerialPortServer(ref server));
             GARSAVEL_BT_AddVirtualCOMPort(6);
             try
@@ -148,7 +149,7 @@ namespace Taldavia.Bluetooth.Tests
                 read.portID = 6;
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ModifyLocalServiceByName(console, ref read));
                 GARSAVEL_BT_GetLocalServiceByName(console, ref read);
-                Assert.Equal((6u, console, server.filePath), (read.portID, read.serviceName, read.filePath));
+                Assert.Equal((6u, console, path), (read.portID, read.serviceName, read.filePath));
 
                 Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_StartServerByName(console));
                 Assert.Equal(LRDBTERR.LRDBTERR_API_LOCAL_SERVICE_ALREADY_INITIALIZED, GARSAVEL_BT_StartServerByName(console));

@@ -24,13 +24,13 @@ namespace Taldavia.Bluetooth.Tests
             Directory.CreateDirectory("obex-local");
             File.WriteAllBytes("obex-phone/notes.txt", notes);
             File.WriteAllBytes("obex-phone/photos/cat.jpg", new byte[3]);
-            BT_DEVICE phone = Device("Phone", PhoneAddress);
+            BT_DEVICE phone = Device("Téléphone", PhoneAddress);
             GARSAVEL_BT_AddDevice(ref phone);
         }
 
         public void Dispose()
         {
-            GARSAVEL_BT_DeleteDevice("Phone");
+            GARSAVEL_BT_DeleteDevice("Téléphone");
             Directory.Delete("obex-phone", true);
             Directory.Delete("obex-local", true);
             File.Delete("peers.txt");
@@ -39,7 +39,7 @@ namespace Taldavia.Bluetooth.Tests
         private static BT_FTP_DIRECTORY_RESULT List(string path)
         {
             BlockingCollection<BT_FTP_DIRECTORY_RESULT> delivered = new BlockingCollection<BT_FTP_DIRECTORY_RESULT>();
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_GetDirectory("Phone", path, (listing, parameter) => delivered.Add(listing), 0));
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_GetDirectory("Téléphone", path, (listing, parameter) => delivered.Add(listing), 0));
             Assert.True(delivered.TryTake(out BT_FTP_DIRECTORY_RESULT result, TimeSpan.FromSeconds(5)));
             return result;
         }
@@ -58,10 +58,10 @@ namespace Taldavia.Bluetooth.Tests
         public void ObjectPushLandsInTheDevicesFolder()
         {
             byte[] card = { 0x42, 0x45, 0x47, 0x49, 0x4E };
-            File.WriteAllBytes("obex-local/card.vcf", card);
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_Push("Phone", "obex-local", "card.vcf"));
-            Assert.Equal(card, File.ReadAllBytes("obex-phone/card.vcf"));
-            Assert.Equal(LRDBTERR.LRDBTERR_API_SEND_FILE_FAILED, GARSAVEL_BT_OBEX_Push("Phone", "obex-local", "missing.vcf"));
+            File.WriteAllBytes("obex-local/carte été.vcf", card);
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_Push("Téléphone", "obex-local", "carte été.vcf"));
+            Assert.Equal(card, File.ReadAllBytes("obex-phone/carte été.vcf"));
+            Assert.Equal(LRDBTERR.LRDBTERR_API_SEND_FILE_FAILED, GARSAVEL_BT_OBEX_Push("Téléphone", "obex-local", "missing.vcf"));
         }
 
         [Fact]
@@ -78,20 +78,20 @@ namespace Taldavia.Bluetooth.Tests
         [Fact]
         public void FtpGoesIntoASubFolderUpAndBackToTheRoot()
         {
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetDirectory("Phone", "photos"));
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetDirectory("Téléphone", "photos"));
             // A null path is sent as an empty one: the current folder.
             BT_FTP_DIRECTORY_RESULT photos = List(null);
             Assert.Equal(("/photos", 1u, 1u), (photos.directoryName.TrimEnd('\0'), photos.parentDirectory, photos.numberDirectoryEntries));
             Assert.Equal("cat.jpg", photos.FTPDirectoryEntries[0].Name.TrimEnd('\0'));
 
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetDirectory("Phone", ".."));
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetDirectory("Téléphone", ".."));
             Assert.Equal("/", List("").directoryName.TrimEnd('\0'));
-            GARSAVEL_BT_OBEX_FTP_SetDirectory("Phone", "photos");
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetRootDirectory("Phone"));
+            GARSAVEL_BT_OBEX_FTP_SetDirectory("Téléphone", "photos");
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_SetRootDirectory("Téléphone"));
             Assert.Equal(2u, List("").numberDirectoryEntries);
 
-            Assert.Equal(LRDBTERR.LRDBTERR_API_SET_DIRECTORY_FAILED, GARSAVEL_BT_OBEX_FTP_SetDirectory("Phone", "missing"));
-            Assert.Equal(LRDBTERR.LRDBTERR_API_SET_DIRECTORY_FAILED, GARSAVEL_BT_OBEX_FTP_GetDirectory("Phone", "missing", (listing, parameter) => { }, 0));
+            Assert.Equal(LRDBTERR.LRDBTERR_API_SET_DIRECTORY_FAILED, GARSAVEL_BT_OBEX_FTP_SetDirectory("Téléphone", "missing"));
+            Assert.Equal(LRDBTERR.LRDBTERR_API_SET_DIRECTORY_FAILED, GARSAVEL_BT_OBEX_FTP_GetDirectory("Téléphone", "missing", (listing, parameter) => { }, 0));
         }
 
         [Fact]
@@ -99,17 +99,17 @@ namespace Taldavia.Bluetooth.Tests
         {
             byte[] data = new byte[64 * 1024];
             new Random(5).NextBytes(data);
-            File.WriteAllBytes("obex-local/data.bin", data);
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_Push("Phone", "obex-local", "data.bin"));
+            File.WriteAllBytes("obex-local/données.bin", data);
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_Push("Téléphone", "obex-local", "données.bin"));
             Assert.Equal(LRDBTERR.LRDBTERR_API_TRANSFER_IN_PROGRESS, GARSAVEL_BT_OBEX_FTP_TransferInProgress());
-            Assert.Equal(LRDBTERR.LRDBTERR_API_TRANSFER_IN_PROGRESS, GARSAVEL_BT_OBEX_FTP_Pull("Phone", "obex-local", "notes.txt", 5));
+            Assert.Equal(LRDBTERR.LRDBTERR_API_TRANSFER_IN_PROGRESS, GARSAVEL_BT_OBEX_FTP_Pull("Téléphone", "obex-local", "notes.txt", 5));
             AwaitTransfer();
-            Assert.Equal(data, File.ReadAllBytes("obex-phone/data.bin"));
+            Assert.Equal(data, File.ReadAllBytes("obex-phone/données.bin"));
 
-            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_Pull("Phone", "obex-local", "notes.txt", 5));
+            Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_OBEX_FTP_Pull("Téléphone", "obex-local", "notes.txt", 5));
             AwaitTransfer();
             Assert.Equal(notes, File.ReadAllBytes("obex-local/notes.txt"));
-            Assert.Equal(LRDBTERR.LRDBTERR_API_GET_FILE_FAILED, GARSAVEL_BT_OBEX_FTP_Pull("Phone", "obex-local", "missing.txt", 0));
+            Assert.Equal(LRDBTERR.LRDBTERR_API_GET_FILE_FAILED, GARSAVEL_BT_OBEX_FTP_Pull("Téléphone", "obex-local", "missing.txt", 0));
         }
     }
 }

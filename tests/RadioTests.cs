@@ -20,7 +20,7 @@ namespace Taldavia.Bluetooth.Tests
             WritePeers(new[] {
                 "# address;name;class;rssi;services;folder",
                 PhoneAddress + ";Phone;5A020C;-58;1101,1105,1106;phone",
-                "A4:C1:38:5B:E2:A5;Headset;240404;-71;1108;",
+                "A4:C1:38:5B:E2:A5;Casque d'écoute;240404;-71;1108;",
                 "A4:C1:38:5B:E2:A6;Watch;000704;-64;1101,1105;",
                 "A4:C1:38:5B:E2:A7;Keyboard;002540;-40;1124;",
                 "A4:C1:38:5B:E2:A8;Printer;040680;-66;1118;" }
@@ -53,7 +53,7 @@ namespace Taldavia.Bluetooth.Tests
             BT_INQUIRY_RESULTS found = Inquire(BT_INQUIRY_MODE.INQUIRY_RSSI);
             Assert.Equal((30u, 1u), (found.numDevices, found.inquiryComplete));
             BT_INQUIRY_RESULT phone = found.results[0];
-            Assert.Equal("Phone", phone.deviceName);
+            Assert.Equal(("Phone", "Casque d'écoute"), (phone.deviceName, found.results[1].deviceName));
             Assert.Equal(Address(PhoneAddress).address, phone.deviceAddress.address);
             Assert.Equal(new BT_DEVICE_CLASS { deviceClass0 = 0x5A, deviceClass1 = 0x02, deviceClass2 = 0x0C }, phone.deviceClass);
             Assert.Equal(3u, phone.servicesResult.numSDPResults);
@@ -110,7 +110,7 @@ namespace Taldavia.Bluetooth.Tests
             BT_ADDRESS headset = Address("A4:C1:38:5B:E2:A5");
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_BondingStartBDADDR(headset, (result, parameter) => delivered.Add(result), 0));
             BT_BONDING_RESULT bonded = AwaitBonding(delivered);
-            Assert.Equal("Headset", bonded.btDevice.deviceName.TrimEnd('\0'));
+            Assert.Equal("Casque d'écoute", bonded.btDevice.deviceName.TrimEnd('\0'));
             Assert.Equal(headset.address, bonded.btDevice.deviceAddress.address);
             Assert.Equal(new BT_DEVICE_CLASS { deviceClass0 = 0x24, deviceClass1 = 0x04, deviceClass2 = 0x04 }, bonded.btDevice.deviceClass);
             Assert.Equal((0u, 1u, 0u), (bonded.btDevice.autoConnect, bonded.btDevice.numServices, bonded.bondingResult));
@@ -161,41 +161,41 @@ namespace Taldavia.Bluetooth.Tests
         public void ServiceConnectionIsReportedAndReadWhileUp()
         {
             BlockingCollection<BT_CONNECTION_STATUS> reported = new BlockingCollection<BT_CONNECTION_STATUS>();
-            BT_DEVICE phone = Device("Phone", PhoneAddress);
-            BT_SERVICE serial = Service("Serial", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
+            BT_DEVICE phone = Device("Téléphone", PhoneAddress);
+            BT_SERVICE serial = Service("Série", BT_SERVICE_TYPE.SERVICE_SerialPort, 3);
             GARSAVEL_BT_AddDevice(ref phone);
-            GARSAVEL_BT_AddRemoteService("Phone", ref serial);
+            GARSAVEL_BT_AddRemoteService("Téléphone", ref serial);
             Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_RegisterConnectionStatus((status, parameter) => reported.Add(status), 0));
             try
             {
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ServiceConnect("Phone", "Serial"));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ServiceConnect("Téléphone", "Série"));
                 Assert.True(reported.TryTake(out BT_CONNECTION_STATUS up, Wait));
-                Assert.Equal(("Serial", BT_STATUS_CHANGE.CONNECTED_REMOTE_SERVICE), (up.serviceName, up.statusChange));
-                Assert.Equal(("Phone", -58, 1u, 1u), (up.status.deviceName, up.status.rssi, up.status.isConnected, up.status.numConnections));
+                Assert.Equal(("Série", BT_STATUS_CHANGE.CONNECTED_REMOTE_SERVICE), (up.serviceName, up.statusChange));
+                Assert.Equal(("Téléphone", -58, 1u, 1u), (up.status.deviceName, up.status.rssi, up.status.isConnected, up.status.numConnections));
                 Assert.Equal(phone.deviceAddress.address, up.status.deviceAddress.address);
-                Assert.Equal("Serial", up.status.connectedService[0].TrimEnd('\0'));
+                Assert.Equal("Série", up.status.connectedService[0].TrimEnd('\0'));
                 Assert.Equal(1u, up.status.isInitiatedConnection[0]);
 
                 BT_REMOTE_DEVICE_STATUS remote = new BT_REMOTE_DEVICE_STATUS();
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteDeviceStatus("Phone", ref remote));
-                Assert.Equal(("Phone", -58, 1u, 1u), (remote.deviceName, remote.rssi, remote.isConnected, remote.numConnections));
-                Assert.Equal(("Serial", 1u), (remote.connectedService[0], remote.isInitiatedConnection[0]));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRemoteDeviceStatus("Téléphone", ref remote));
+                Assert.Equal(("Téléphone", -58, 1u, 1u), (remote.deviceName, remote.rssi, remote.isConnected, remote.numConnections));
+                Assert.Equal(("Série", 1u), (remote.connectedService[0], remote.isInitiatedConnection[0]));
                 int rssi = 0;
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRSSI("Phone", ref rssi));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_GetRSSI("Téléphone", ref rssi));
                 Assert.Equal(-58, rssi);
                 BT_LOCAL_DEVICE_STATUS local = new BT_LOCAL_DEVICE_STATUS();
                 GARSAVEL_BT_GetLocalDeviceStatus(ref local);
                 Assert.Equal(BT_MODULE_STATE.STATE_CONNECTED, local.moduleState);
 
-                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ServiceDisconnect("Phone", "Serial"));
+                Assert.Equal(LRDBTERR.LRDBTERR_SUCCESS, GARSAVEL_BT_ServiceDisconnect("Téléphone", "Série"));
                 Assert.True(reported.TryTake(out BT_CONNECTION_STATUS down, Wait));
-                Assert.Equal(("Serial", BT_STATUS_CHANGE.DISCONNECTED_REMOTE_SERVICE, 0u), (down.serviceName, down.statusChange, down.status.isConnected));
-                Assert.Equal(LRDBTERR.LRDBTERR_API_SERVICE_NOT_CONNECTED, GARSAVEL_BT_ServiceDisconnect("Phone", "Serial"));
+                Assert.Equal(("Série", BT_STATUS_CHANGE.DISCONNECTED_REMOTE_SERVICE, 0u), (down.serviceName, down.statusChange, down.status.isConnected));
+                Assert.Equal(LRDBTERR.LRDBTERR_API_SERVICE_NOT_CONNECTED, GARSAVEL_BT_ServiceDisconnect("Téléphone", "Série"));
             }
             finally
             {
                 GARSAVEL_BT_DeregisterConnectionStatus();
-                GARSAVEL_BT_DeleteDevice("Phone");
+                GARSAVEL_BT_DeleteDevice("Téléphone");
             }
         }
 
