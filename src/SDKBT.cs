@@ -927,14 +927,11 @@ namespace Taldavia.Bluetooth
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_SetLocalDeviceName(string newDeviceName)
         {
-            string sName;
             LRDBTERR errNum;
             byte[] byteName = new byte[256];
 
-            sName = newDeviceName;
-
             Array.Clear(byteName, 0, byteName.Length);
-            Encoding.UTF8.GetBytes(sName, 0, sName.Length, byteName, 0);
+            Encoding.UTF8.GetBytes(newDeviceName, 0, newDeviceName.Length, byteName, 0);
 
             errNum = GARSAVEL_BT_SetLocalDeviceName(
                 byteName);
@@ -1400,8 +1397,6 @@ namespace Taldavia.Bluetooth
             marshal_ftp_directory_result.directoryName = System.Text.Encoding.UTF8.GetString(marshal_results, directoryNamePos, BT_SDK_DEVICE_NAME_LEN);
 
             marshal_ftp_directory_result.numberDirectoryEntries = BitConverter.ToUInt32(marshal_results, numberDirectoryEntriesPos);
-
-            marshal_ftp_directory_result.numberDirectoryEntries = BitConverter.ToUInt32(marshal_results, numberDirectoryEntriesPos);
             marshal_ftp_directory_result.FTPDirectoryEntries    = new BT_FTP_DIRECTORY_ENTRY[BT_SDK_MAX_FILES];
 
             // All 32 entry slots are decoded whatever numberDirectoryEntries says. Callers should
@@ -1535,7 +1530,6 @@ namespace Taldavia.Bluetooth
             ref BT_SERVICE[] services, ref uint numberOfServices)
         {
             LRDBTERR errNum;
-            uint number = numberOfServices;
             // A native service record is 544 bytes: autoConnect 0, isEnabled 4, file path 8..262,
             // padding 263, portID 264, serviceType 268, name 272..526, padding 527, reserved
             // 528..543 (four uints).
@@ -1724,7 +1718,6 @@ namespace Taldavia.Bluetooth
 
             Array.Clear(byteServiceName, 0, BT_SDK_DEVICE_NAME_LEN);
             Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
-            int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             // 255 + 255 + 16 + 16 + 2 = 544 bytes, the same size as the service record.
             int totalSize = BT_FILEPATH_LENGTH + BT_SDK_DEVICE_NAME_LEN + (sizeof(uint) * 4) + BT_SERVICE_RESERVED * sizeof(uint) + 2;
             int autoConnectPosition = 0;
@@ -1937,7 +1930,6 @@ namespace Taldavia.Bluetooth
         {
             LRDBTERR    errNum;
             int serialSize = 3 * sizeof(uint);
-            uint port = numberOfPorts * (uint)serialSize;
 
             byte[] marshal_results = new byte[BT_SDK_MAX_COM_PORTS * serialSize];
 
@@ -1967,7 +1959,6 @@ namespace Taldavia.Bluetooth
             Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
 
             byte[] marshal_results = new byte[Marshal.SizeOf(typeof(BT_DEVICE))];
-            const int SIZE_OF_DEVICE_CONFIGURATION = sizeof(byte) * (BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED + BT_SDK_DEVICE_NAME_LEN) + sizeof(uint) + sizeof(uint) + sizeof(uint) + (sizeof(byte) * BT_DEVICE_RESERVED);
 
             errNum = GARSAVEL_BT_GetDevice(byteDeviceName, marshal_results);
 
@@ -2010,7 +2001,6 @@ namespace Taldavia.Bluetooth
             LRDBTERR errNum;
             int nextLocation = 0;
             byte[] marshal_results = new byte[BT_DEVICE_SIZE * BT_SDK_NUM_DEVICES];
-            const int SIZE_OF_DEVICE_CONFIGURATION = (sizeof(byte) * (BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED + BT_SDK_DEVICE_NAME_LEN)) + sizeof(uint) + sizeof(uint) + sizeof(uint) + (sizeof(byte) * BT_DEVICE_RESERVED);
             errNum = GARSAVEL_BT_GetAllDevices(marshal_results, ref numberOfDevices);
             if (errNum != LRDBTERR.LRDBTERR_SUCCESS)
                 return errNum;
@@ -2094,7 +2084,6 @@ namespace Taldavia.Bluetooth
             int serviceTypePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 3);
             int serviceNamePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4);
             int reservedPosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 4) + BT_SDK_DEVICE_NAME_LEN + 1;
-            int nextLocation = 0;
 
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
@@ -2242,8 +2231,7 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// The service type is passed directly as an enum value. The 4-byte buffer built here is
-        /// not passed to the native call.
+        /// The service type is passed directly as an enum value.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_DeleteRemoteServiceByType(
             string deviceName, 
@@ -2253,8 +2241,6 @@ namespace Taldavia.Bluetooth
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
             Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
-            byte[] marshal_results = new byte[sizeof(uint)];
-            Array.Copy(BitConverter.GetBytes((uint)profileType), 0, marshal_results, 0, sizeof(uint));
             LRDBTERR errNum = GARSAVEL_BT_DeleteRemoteServiceByType(tempDeviceName, profileType);
 
             return errNum;
@@ -2489,11 +2475,9 @@ namespace Taldavia.Bluetooth
             int devClassPosition = numServicePosition + sizeof(uint);
             int reservedPosition = devClassPosition + sizeof(uint);
 
-            byte[] temp = new byte[255];
-            Array.Clear(temp, 0, 255);
             // The name is copied at its encoded length. A name longer than 255 bytes overruns into
             // the address field, and a name longer than the 296-byte buffer throws.
-            temp = Encoding.UTF8.GetBytes(device.deviceName);
+            byte[] temp = Encoding.UTF8.GetBytes(device.deviceName);
 
             Array.Copy(temp, 0, configBuffer, 0, temp.Length);
             // deviceAddress.address and reserved must both be non-null arrays of at least 6 and 2
@@ -2535,9 +2519,7 @@ namespace Taldavia.Bluetooth
             int devClassPosition = numServicePosition + sizeof(uint);
             int reservedPosition = devClassPosition + sizeof(uint);
 
-            byte[] temp = new byte[255];
-            Array.Clear(temp, 0, 255);
-            temp = Encoding.UTF8.GetBytes(device.deviceName);
+            byte[] temp = Encoding.UTF8.GetBytes(device.deviceName);
 
             Array.Copy(temp, 0, configBuffer, 0, temp.Length);
             Array.Copy(device.deviceAddress.address, 0, configBuffer, 255, BT_ADDRESS_LENGTH);
@@ -2581,9 +2563,7 @@ namespace Taldavia.Bluetooth
             byte[] tempDeviceName = new byte[BT_SDK_DEVICE_NAME_LEN];
             Array.Clear(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
 
-            byte[] tempRSSI = new byte[sizeof(int)];
-            Array.Clear(tempRSSI, 0, sizeof(int));
-            tempRSSI = BitConverter.GetBytes(RSSI);
+            byte[] tempRSSI = BitConverter.GetBytes(RSSI);
 
             Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, tempDeviceName, 0);
 
