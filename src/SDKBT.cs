@@ -1536,7 +1536,7 @@ namespace Taldavia.Bluetooth
             int serviceSize = BT_SDK_DEVICE_NAME_LEN + BT_FILEPATH_LENGTH + 34;
             int autoConnectPosition         = 0;
             int isEnabledPosition           = sizeof(uint);
-            int filePathPostion             = sizeof(uint) + sizeof(uint);
+            int filePathPosition            = sizeof(uint) + sizeof(uint);
             // 255 + 1 + 8 = 264: the file path ends at 262, and one padding byte aligns portID to
             // 4.
             int portIdPosition              = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 2);
@@ -1556,9 +1556,9 @@ namespace Taldavia.Bluetooth
             // count is large.
             for (int i = 0; i < (serviceSize * (long)numberOfServices); i = i + serviceSize)
             {
-                services[i / serviceSize].autoConnect           = BitConverter.ToUInt32(marshal_results, i);
+                services[i / serviceSize].autoConnect           = BitConverter.ToUInt32(marshal_results, i + autoConnectPosition);
                 services[i / serviceSize].isEnabled             = BitConverter.ToUInt32(marshal_results, i + isEnabledPosition);
-                services[i / serviceSize].filePath              = Encoding.UTF8.GetString(marshal_results, i + filePathPostion, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                services[i / serviceSize].filePath              = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
                 services[i / serviceSize].portID                = BitConverter.ToUInt32(marshal_results, i + portIdPosition);
                 services[i / serviceSize].serviceType           = (BT_SERVICE_TYPE)BitConverter.ToInt32(marshal_results, i + serviceTypePosition);
                 services[i / serviceSize].serviceName           = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
@@ -1585,7 +1585,7 @@ namespace Taldavia.Bluetooth
             Encoding.UTF8.GetBytes(serviceName, 0, serviceName.Length, byteServiceName, 0);
 
             int autoConnectPosition = 0;
-            int isEnabledPostion = sizeof(uint);
+            int isEnabledPosition = sizeof(uint);
             int filePathPosition = sizeof(uint) + sizeof(uint);
             int portIdPosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 2);
             int serviceTypePosition = BT_FILEPATH_LENGTH + 1 + (sizeof(uint) * 3);
@@ -1597,12 +1597,12 @@ namespace Taldavia.Bluetooth
             byte[] configBuffer = new byte[totalSize];
             Array.Clear(configBuffer, 0, configBuffer.Length);
 
-            Array.Copy(BitConverter.GetBytes(serviceConfiguration.autoConnect), 0, configBuffer, 0, sizeof(uint));
-            Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, configBuffer, sizeof(uint), sizeof(uint));
+            Array.Copy(BitConverter.GetBytes(serviceConfiguration.autoConnect), 0, configBuffer, autoConnectPosition, sizeof(uint));
+            Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, configBuffer, isEnabledPosition, sizeof(uint));
             // A null file path or service name leaves that field zero-filled.
             if (serviceConfiguration.filePath != null)
             {
-                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, configBuffer, sizeof(uint) + sizeof(uint));
+                Encoding.UTF8.GetBytes(serviceConfiguration.filePath, 0, serviceConfiguration.filePath.Length, configBuffer, filePathPosition);
             }
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.portID), 0, configBuffer, portIdPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes((uint)serviceConfiguration.serviceType), 0, configBuffer, serviceTypePosition, sizeof(uint));
@@ -1735,7 +1735,7 @@ namespace Taldavia.Bluetooth
             
             if (errNum == LRDBTERR.LRDBTERR_SUCCESS)
             {
-                serviceConfiguration.autoConnect = BitConverter.ToUInt32(marshal_results, 0);
+                serviceConfiguration.autoConnect = BitConverter.ToUInt32(marshal_results, autoConnectPosition);
                 serviceConfiguration.isEnabled = BitConverter.ToUInt32(marshal_results, isEnabledPosition);
                 serviceConfiguration.filePath = Encoding.UTF8.GetString(marshal_results, filePathPosition, BT_FILEPATH_LENGTH).Replace('\0', ' ').Trim();
                 serviceConfiguration.portID = BitConverter.ToUInt32(marshal_results, portIdPosition);
@@ -1769,7 +1769,7 @@ namespace Taldavia.Bluetooth
             //Size is as follows: autoConnect, isEnabled, filePath, portId, serviceType, serviceName, reserved
             byte[] configBuffer = new byte[serviceSize];
             Array.Clear(configBuffer, 0, serviceSize);
-            Array.Copy(BitConverter.GetBytes(serviceConfiguration.autoConnect), 0, configBuffer, 0, sizeof(uint));
+            Array.Copy(BitConverter.GetBytes(serviceConfiguration.autoConnect), 0, configBuffer, autoConnectPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes(serviceConfiguration.isEnabled), 0, configBuffer, isEnabledPosition, sizeof(uint));
             if (serviceConfiguration.filePath != null)
             {
@@ -1795,7 +1795,7 @@ namespace Taldavia.Bluetooth
 
             // Read back from configBuffer, which holds what this method wrote unless the native
             // side changed it in place.
-            serviceConfiguration.autoConnect        = BitConverter.ToUInt32(configBuffer, 0);
+            serviceConfiguration.autoConnect        = BitConverter.ToUInt32(configBuffer, autoConnectPosition);
             serviceConfiguration.isEnabled          = BitConverter.ToUInt32(configBuffer, isEnabledPosition);
             // Strings read back are trimmed of NUL padding and surrounding spaces, so a path with
             // trailing spaces comes back shortened.
@@ -2098,7 +2098,7 @@ namespace Taldavia.Bluetooth
 
             for (int i = 0; i < (serviceSize * numberOfServices); i = i + serviceSize)
             {
-                profiles[i / serviceSize].autoConnect = BitConverter.ToUInt32(marshal_results, i);
+                profiles[i / serviceSize].autoConnect = BitConverter.ToUInt32(marshal_results, i + autoConnectPosition);
                 profiles[i / serviceSize].isEnabled = BitConverter.ToUInt32(marshal_results, i + isEnablePosition);
                 profiles[i / serviceSize].filePath = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
                 profiles[i / serviceSize].portID = BitConverter.ToUInt32(marshal_results, i + portIdPosition);
@@ -2296,7 +2296,7 @@ namespace Taldavia.Bluetooth
 
             // Decoded even when errNum reports failure. In that case the fields echo the values
             // the caller passed in, trimmed.
-            serviceConfiguration.autoConnect = BitConverter.ToUInt32(marshal_results, 0);
+            serviceConfiguration.autoConnect = BitConverter.ToUInt32(marshal_results, autoConnectPosition);
             serviceConfiguration.isEnabled = BitConverter.ToUInt32(marshal_results, isEnabledPosition);
             serviceConfiguration.filePath = Encoding.UTF8.GetString(marshal_results, filePathPosition, 255).Replace('\0', ' ').Trim();
             serviceConfiguration.portID = BitConverter.ToUInt32(marshal_results, portIdPosition);
@@ -2363,7 +2363,7 @@ namespace Taldavia.Bluetooth
                 profileType, 
                 marshal_results);
 
-            serviceConfiguration.autoConnect                = BitConverter.ToUInt32(marshal_results, 0);
+            serviceConfiguration.autoConnect                = BitConverter.ToUInt32(marshal_results, autoConnectPosition);
             serviceConfiguration.isEnabled                  = BitConverter.ToUInt32(marshal_results, isEnabledPosition);
             serviceConfiguration.filePath                   = Encoding.UTF8.GetString(marshal_results, filePathPosition, BT_FILEPATH_LENGTH).Replace('\0', ' ').Trim();
             serviceConfiguration.portID                     = BitConverter.ToUInt32(marshal_results, portIdPosition);
