@@ -978,8 +978,8 @@ namespace Taldavia.Bluetooth
                 marshal_inquiry_result.numDevices = BitConverter.ToUInt32(results, 0);
                 marshal_inquiry_result.inquiryComplete = BitConverter.ToUInt32(results, 4);
 
-                results = new byte[8 + BT_SDK_NUM_DEVICES * 1036];
-                Marshal.Copy(inquiry_results, results, 0, 8 + BT_SDK_NUM_DEVICES * 1036);
+                results = new byte[8 + BT_SDK_NUM_DEVICES * BT_INQUIRY_RESULT_SIZE];
+                Marshal.Copy(inquiry_results, results, 0, 8 + BT_SDK_NUM_DEVICES * BT_INQUIRY_RESULT_SIZE);
 
                 if (marshal_inquiry_result.numDevices > 0)
                 {
@@ -992,10 +992,10 @@ namespace Taldavia.Bluetooth
                         // numSDPResults 268, SDP entries from 272, RSSI 792, extended inquiry data
                         // 796..1035. Byte 267 is alignment padding before the uint.
                         marshal_inquiry_result.results[i].deviceName = Encoding.UTF8.GetString(results, offset, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
-                        marshal_inquiry_result.results[i].deviceAddress.address = new byte[6];
-                        marshal_inquiry_result.results[i].deviceAddress.reserved = new byte[2];
-                        Array.Copy(results, offset + 255, marshal_inquiry_result.results[i].deviceAddress.address, 0, 6);
-                        Array.Copy(results, offset + 255 + 6, marshal_inquiry_result.results[i].deviceAddress.reserved, 0, 2);
+                        marshal_inquiry_result.results[i].deviceAddress.address = new byte[BT_ADDRESS_LENGTH];
+                        marshal_inquiry_result.results[i].deviceAddress.reserved = new byte[BT_ADDRESS_RESERVED];
+                        Array.Copy(results, offset + BT_SDK_DEVICE_NAME_LEN, marshal_inquiry_result.results[i].deviceAddress.address, 0, BT_ADDRESS_LENGTH);
+                        Array.Copy(results, offset + BT_SDK_DEVICE_NAME_LEN + BT_ADDRESS_LENGTH, marshal_inquiry_result.results[i].deviceAddress.reserved, 0, BT_ADDRESS_RESERVED);
                         marshal_inquiry_result.results[i].deviceClass.deviceClass0 = Buffer.GetByte(results, offset + 263);
                         marshal_inquiry_result.results[i].deviceClass.deviceClass1 = Buffer.GetByte(results, offset + 263 + 1);
                         marshal_inquiry_result.results[i].deviceClass.deviceClass2 = Buffer.GetByte(results, offset + 263 + 2);
@@ -1113,11 +1113,11 @@ namespace Taldavia.Bluetooth
             marshal_connect_result.statusChange = (BT_STATUS_CHANGE)BitConverter.ToUInt32(marshal_results, statusChangePosition);
             marshal_connect_result.status.rssi = BitConverter.ToInt32(marshal_results, rssiPosition);
             marshal_connect_result.status.deviceName = Encoding.UTF8.GetString(marshal_results, deviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
-            marshal_connect_result.status.deviceAddress.address = new byte[6];
-            marshal_connect_result.status.deviceAddress.reserved = new byte[2];
+            marshal_connect_result.status.deviceAddress.address = new byte[BT_ADDRESS_LENGTH];
+            marshal_connect_result.status.deviceAddress.reserved = new byte[BT_ADDRESS_RESERVED];
             // Only the 6 address bytes are copied. The reserved part stays as a zeroed 2-byte
             // array.
-            Array.Copy(marshal_results, deviceAddressPosition, marshal_connect_result.status.deviceAddress.address, 0, 6);
+            Array.Copy(marshal_results, deviceAddressPosition, marshal_connect_result.status.deviceAddress.address, 0, BT_ADDRESS_LENGTH);
             marshal_connect_result.status.isPared = BitConverter.ToUInt32(marshal_results, isPairedPosition);
             marshal_connect_result.status.isConnected = BitConverter.ToUInt32(marshal_results, isConnectedPosition);
             marshal_connect_result.status.numConnections = BitConverter.ToUInt32(marshal_results, numConnectionPosition);
@@ -1185,24 +1185,24 @@ namespace Taldavia.Bluetooth
             int reservedPosition = devClassPosition + 4;
             // 276 + 20 = 296, the first byte after the device record, where the bonding result
             // uint begins.
-            int bondingResultPosition = reservedPosition + 20;
+            int bondingResultPosition = reservedPosition + BT_DEVICE_RESERVED;
             byte[] marshal_results = new byte[bonding_error_size];
             Array.Clear(marshal_results, 0, bonding_error_size);
             Marshal.Copy(bonding_result, marshal_results, 0, bonding_error_size);
 
             // This name is not trimmed, so it keeps NUL padding up to 255 characters.
-            non_marshal_bonding_result.btDevice.deviceName = Encoding.UTF8.GetString(marshal_results, 0, 255);
+            non_marshal_bonding_result.btDevice.deviceName = Encoding.UTF8.GetString(marshal_results, 0, BT_SDK_DEVICE_NAME_LEN);
 
-            non_marshal_bonding_result.btDevice.deviceAddress.address = new byte[6];
-            non_marshal_bonding_result.btDevice.deviceAddress.reserved = new byte[2];
-            Array.Copy(marshal_results, 255, non_marshal_bonding_result.btDevice.deviceAddress.address, 0, 6);
+            non_marshal_bonding_result.btDevice.deviceAddress.address = new byte[BT_ADDRESS_LENGTH];
+            non_marshal_bonding_result.btDevice.deviceAddress.reserved = new byte[BT_ADDRESS_RESERVED];
+            Array.Copy(marshal_results, BT_SDK_DEVICE_NAME_LEN, non_marshal_bonding_result.btDevice.deviceAddress.address, 0, BT_ADDRESS_LENGTH);
             non_marshal_bonding_result.btDevice.autoConnect = BitConverter.ToUInt32(marshal_results, autoConnPosition);
             non_marshal_bonding_result.btDevice.numServices = BitConverter.ToUInt32(marshal_results, numServicesPosition);
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass0 = marshal_results[devClassPosition];
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass1 = marshal_results[devClassPosition + 1];
             non_marshal_bonding_result.btDevice.deviceClass.deviceClass2 = marshal_results[devClassPosition + 2];
             non_marshal_bonding_result.btDevice.deviceClass.reserved = marshal_results[devClassPosition + 3];
-            non_marshal_bonding_result.btDevice.reserved = Encoding.UTF8.GetString(marshal_results, reservedPosition, 20);
+            non_marshal_bonding_result.btDevice.reserved = Encoding.UTF8.GetString(marshal_results, reservedPosition, BT_DEVICE_RESERVED);
             non_marshal_bonding_result.bondingResult = BitConverter.ToUInt32(marshal_results, bondingResultPosition);
             // Only one bonding callback slot exists. Starting another bonding replaces the target
             // for any earlier pending result.
@@ -1286,8 +1286,8 @@ namespace Taldavia.Bluetooth
             string deviceName)
         {
             LRDBTERR errNum;
-            byte[]    byteName = new byte[255];
-            Array.Clear(byteName, 0, 255);
+            byte[]    byteName = new byte[BT_SDK_DEVICE_NAME_LEN];
+            Array.Clear(byteName, 0, BT_SDK_DEVICE_NAME_LEN);
             Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteName, 0);
 
             errNum = GARSAVEL_BT_BondingCancelDeviceName(
@@ -1558,10 +1558,10 @@ namespace Taldavia.Bluetooth
             {
                 services[i / serviceSize].autoConnect           = BitConverter.ToUInt32(marshal_results, i + autoConnectPosition);
                 services[i / serviceSize].isEnabled             = BitConverter.ToUInt32(marshal_results, i + isEnabledPosition);
-                services[i / serviceSize].filePath              = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                services[i / serviceSize].filePath              = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_FILEPATH_LENGTH).Replace('\0', ' ').Trim();
                 services[i / serviceSize].portID                = BitConverter.ToUInt32(marshal_results, i + portIdPosition);
                 services[i / serviceSize].serviceType           = (BT_SERVICE_TYPE)BitConverter.ToInt32(marshal_results, i + serviceTypePosition);
-                services[i / serviceSize].serviceName           = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                services[i / serviceSize].serviceName           = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
                 uint[] localReservedBuffer = new uint[BT_SERVICE_RESERVED];
                 // BlockCopy reinterprets 16 raw bytes as four uints in the machine's byte order.
@@ -1644,8 +1644,8 @@ namespace Taldavia.Bluetooth
             int radioTypePosition = LMPVersionPosition + sizeof(uint);
             int firmwarePosition = radioTypePosition + sizeof(uint);
 
-            status.deviceAddress.address = new byte[6];
-            status.deviceAddress.reserved = new byte[2];
+            status.deviceAddress.address = new byte[BT_ADDRESS_LENGTH];
+            status.deviceAddress.reserved = new byte[BT_ADDRESS_RESERVED];
 
             // The enum casts accept any value. Unknown HCI or LMP versions come back as undefined
             // enum values rather than errors.
@@ -1834,8 +1834,8 @@ namespace Taldavia.Bluetooth
             byte[] byteAddress = new byte[BT_SDK_ADDRESS_LEN];
             Array.Copy(Encoding.ASCII.GetBytes(addressStr), byteAddress, addressStr.Length);
 
-            deviceAddress.address = new byte[6];
-            deviceAddress.reserved = new byte[2];
+            deviceAddress.address = new byte[BT_ADDRESS_LENGTH];
+            deviceAddress.reserved = new byte[BT_ADDRESS_RESERVED];
             byte[] marshal_results = new byte[BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED];
             Array.Clear(marshal_results, 0, BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED);
 
@@ -1843,8 +1843,8 @@ namespace Taldavia.Bluetooth
                 byteAddress, 
                 marshal_results);
             // The native result is 8 bytes: a 6-byte address followed by 2 reserved bytes.
-            Array.Copy(marshal_results, 0, deviceAddress.address, 0, 6);
-            Array.Copy(marshal_results, 6, deviceAddress.reserved, 0, 2);
+            Array.Copy(marshal_results, 0, deviceAddress.address, 0, BT_ADDRESS_LENGTH);
+            Array.Copy(marshal_results, BT_ADDRESS_LENGTH, deviceAddress.reserved, 0, BT_ADDRESS_RESERVED);
 
             return errNum;
         }
@@ -1972,12 +1972,12 @@ namespace Taldavia.Bluetooth
             int devClassPosition        = numServicePosition + 4;
             int reservedPosition        = devClassPosition + 4;
 
-            deviceConfiguration.deviceAddress.address   = new byte[6];
-            deviceConfiguration.deviceAddress.reserved  = new byte[2];
+            deviceConfiguration.deviceAddress.address   = new byte[BT_ADDRESS_LENGTH];
+            deviceConfiguration.deviceAddress.reserved  = new byte[BT_ADDRESS_RESERVED];
 
-            deviceConfiguration.deviceName              = Encoding.UTF8.GetString(marshal_results, 0, 255).Replace('\0', ' ').Trim();
+            deviceConfiguration.deviceName              = Encoding.UTF8.GetString(marshal_results, 0, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
             // Only the 6 address bytes are copied. The reserved pair is returned zeroed.
-            Array.Copy(marshal_results, 255, deviceConfiguration.deviceAddress.address, 0, BT_ADDRESS_LENGTH);
+            Array.Copy(marshal_results, BT_SDK_DEVICE_NAME_LEN, deviceConfiguration.deviceAddress.address, 0, BT_ADDRESS_LENGTH);
             deviceConfiguration.autoConnect             = BitConverter.ToUInt32(marshal_results, autoConnectPosition);
             deviceConfiguration.numServices             = BitConverter.ToUInt32(marshal_results, numServicePosition);
             deviceConfiguration.deviceClass.deviceClass0= marshal_results[devClassPosition];
@@ -2013,10 +2013,10 @@ namespace Taldavia.Bluetooth
             // record 2 starts at byte 592.
             for (int i = 0; i < numberOfDevices; i++)
             {
-                devices[i].deviceName                       = Encoding.UTF8.GetString(marshal_results, nextLocation, 255).Replace('\0', ' ').Trim();
-                devices[i].deviceAddress.address            = new byte[6];
-                devices[i].deviceAddress.reserved           = new byte[2];
-                Array.Copy(marshal_results, nextLocation + 255, devices[i].deviceAddress.address, 0, BT_ADDRESS_LENGTH);
+                devices[i].deviceName                       = Encoding.UTF8.GetString(marshal_results, nextLocation, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                devices[i].deviceAddress.address            = new byte[BT_ADDRESS_LENGTH];
+                devices[i].deviceAddress.reserved           = new byte[BT_ADDRESS_RESERVED];
+                Array.Copy(marshal_results, nextLocation + BT_SDK_DEVICE_NAME_LEN, devices[i].deviceAddress.address, 0, BT_ADDRESS_LENGTH);
                 devices[i].autoConnect                      = BitConverter.ToUInt32(marshal_results, nextLocation + autoConnectPosition);
                 devices[i].numServices                      = BitConverter.ToUInt32(marshal_results, nextLocation + numServicePosition);
                 devices[i].deviceClass.deviceClass0         = marshal_results[nextLocation + devClassPosition];
@@ -2100,10 +2100,10 @@ namespace Taldavia.Bluetooth
             {
                 profiles[i / serviceSize].autoConnect = BitConverter.ToUInt32(marshal_results, i + autoConnectPosition);
                 profiles[i / serviceSize].isEnabled = BitConverter.ToUInt32(marshal_results, i + isEnablePosition);
-                profiles[i / serviceSize].filePath = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                profiles[i / serviceSize].filePath = Encoding.UTF8.GetString(marshal_results, i + filePathPosition, BT_FILEPATH_LENGTH).Replace('\0', ' ').Trim();
                 profiles[i / serviceSize].portID = BitConverter.ToUInt32(marshal_results, i + portIdPosition);
                 profiles[i / serviceSize].serviceType = (BT_SERVICE_TYPE)BitConverter.ToInt32(marshal_results, i + serviceTypePosition);
-                profiles[i / serviceSize].serviceName = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
+                profiles[i / serviceSize].serviceName = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
                 uint[] localBuffer = new uint[BT_SERVICE_RESERVED];
                 Buffer.BlockCopy(marshal_results, i + reservedPosition, localBuffer, 0, Marshal.SizeOf(typeof(uint)) * BT_SERVICE_RESERVED);
@@ -2155,7 +2155,7 @@ namespace Taldavia.Bluetooth
             LRDBTERR errNum = GARSAVEL_BT_AddRemoteService(tempDeviceName, marshal_results);
             // Only serviceName is refreshed from the buffer after the call, so a name changed by
             // the native side shows up here.
-            serviceConfiguration.serviceName = Encoding.UTF8.GetString(marshal_results, serviceNamePosition, 255).Replace('\0', ' ').Trim();
+            serviceConfiguration.serviceName = Encoding.UTF8.GetString(marshal_results, serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
             return errNum;
         }
@@ -2298,10 +2298,10 @@ namespace Taldavia.Bluetooth
             // the caller passed in, trimmed.
             serviceConfiguration.autoConnect = BitConverter.ToUInt32(marshal_results, autoConnectPosition);
             serviceConfiguration.isEnabled = BitConverter.ToUInt32(marshal_results, isEnabledPosition);
-            serviceConfiguration.filePath = Encoding.UTF8.GetString(marshal_results, filePathPosition, 255).Replace('\0', ' ').Trim();
+            serviceConfiguration.filePath = Encoding.UTF8.GetString(marshal_results, filePathPosition, BT_FILEPATH_LENGTH).Replace('\0', ' ').Trim();
             serviceConfiguration.portID = BitConverter.ToUInt32(marshal_results, portIdPosition);
             serviceConfiguration.serviceType = (BT_SERVICE_TYPE)BitConverter.ToInt32(marshal_results, serviceTypePosition);
-            serviceConfiguration.serviceName = Encoding.UTF8.GetString(marshal_results, serviceNamePosition, 255).Replace('\0', ' ').Trim();
+            serviceConfiguration.serviceName = Encoding.UTF8.GetString(marshal_results, serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
             uint[] localBuffer = new uint[BT_SERVICE_RESERVED];
             Buffer.BlockCopy(marshal_results, reservedPosition, localBuffer, 0, Marshal.SizeOf(typeof(uint)) * BT_SERVICE_RESERVED); //changes byte[] to uint[]
@@ -2326,7 +2326,7 @@ namespace Taldavia.Bluetooth
             errNum = GARSAVEL_BT_GetRemoteDeviceName(
                 deviceAddress, 
                 tempDeviceName);
-            deviceName = Encoding.UTF8.GetString(tempDeviceName, 0, 255).Replace('\0', ' ').Trim();
+            deviceName = Encoding.UTF8.GetString(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
             return errNum;
         }
@@ -2390,7 +2390,7 @@ namespace Taldavia.Bluetooth
             errNum = GARSAVEL_BT_GetStoredRemoteDeviceName(
                 deviceAddress, 
                 tempDeviceName);
-            deviceName = Encoding.UTF8.GetString(tempDeviceName, 0, 255).Replace('\0', ' ').Trim();
+            deviceName = Encoding.UTF8.GetString(tempDeviceName, 0, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
             return errNum;
         }
@@ -2421,17 +2421,17 @@ namespace Taldavia.Bluetooth
             // isConnected 272, numConnections 276, service names from 280, isInitiatedConnection
             // at 280 + 2550 + 2 = 2832.
             int deviceNamePosition         = sizeof(uint);
-            int deviceAddressPosition      = deviceNamePosition + 255;
+            int deviceAddressPosition      = deviceNamePosition + BT_SDK_DEVICE_NAME_LEN;
             int isPairedPosition           = deviceAddressPosition + BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED + 1;
             int isConnectedPosition        = isPairedPosition + sizeof(uint);
             int numConnectionPosition      = isConnectedPosition + sizeof(uint);
             int connectedServicePosition   = numConnectionPosition + sizeof(uint);
-            int isInitiatedConnectionPosition = connectedServicePosition + 2550 + 2;
+            int isInitiatedConnectionPosition = connectedServicePosition + BT_SDK_SERVICE_NAME_LEN * BT_SDK_NUM_CONNECTIONS + 2;
 
             status.rssi                     = BitConverter.ToInt32(marshal_results, 0);
             status.deviceName               = Encoding.UTF8.GetString(marshal_results, deviceNamePosition, BT_SDK_DEVICE_NAME_LEN).Replace('\0', ' ').Trim();
-            status.deviceAddress.address    = new byte[6];
-            status.deviceAddress.reserved   = new byte[2];
+            status.deviceAddress.address    = new byte[BT_ADDRESS_LENGTH];
+            status.deviceAddress.reserved   = new byte[BT_ADDRESS_RESERVED];
 
             Array.Copy(marshal_results, deviceAddressPosition, status.deviceAddress.address, 0, BT_ADDRESS_LENGTH);
             status.isPared                  = BitConverter.ToUInt32(marshal_results, isPairedPosition);
@@ -2452,7 +2452,7 @@ namespace Taldavia.Bluetooth
                 status.isInitiatedConnection[i] = BitConverter.ToUInt32(marshal_results, tempIsInitiatedConnectionPosition);
                 // Name slots are 255 bytes apart and flags 4 bytes apart. Connection k's name
                 // starts at 280 + 255k.
-                tempConnectedServicePosition += sizeof(byte) * 255;
+                tempConnectedServicePosition += BT_SDK_SERVICE_NAME_LEN;
                 tempIsInitiatedConnectionPosition += sizeof(uint);
             }
 
@@ -2482,8 +2482,8 @@ namespace Taldavia.Bluetooth
             Array.Copy(temp, 0, configBuffer, 0, temp.Length);
             // deviceAddress.address and reserved must both be non-null arrays of at least 6 and 2
             // bytes, or Array.Copy throws.
-            Array.Copy(device.deviceAddress.address, 0, configBuffer, 255, BT_ADDRESS_LENGTH);
-            Array.Copy(device.deviceAddress.reserved, 0, configBuffer, 261, BT_ADDRESS_RESERVED);
+            Array.Copy(device.deviceAddress.address, 0, configBuffer, BT_SDK_DEVICE_NAME_LEN, BT_ADDRESS_LENGTH);
+            Array.Copy(device.deviceAddress.reserved, 0, configBuffer, BT_SDK_DEVICE_NAME_LEN + BT_ADDRESS_LENGTH, BT_ADDRESS_RESERVED);
             Array.Copy(BitConverter.GetBytes(device.autoConnect), 0, configBuffer, autoConnectPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes(device.numServices), 0, configBuffer, numServicePosition, sizeof(uint));
             configBuffer[devClassPosition] = device.deviceClass.deviceClass0;
@@ -2522,8 +2522,8 @@ namespace Taldavia.Bluetooth
             byte[] temp = Encoding.UTF8.GetBytes(device.deviceName);
 
             Array.Copy(temp, 0, configBuffer, 0, temp.Length);
-            Array.Copy(device.deviceAddress.address, 0, configBuffer, 255, BT_ADDRESS_LENGTH);
-            Array.Copy(device.deviceAddress.reserved, 0, configBuffer, 261, BT_ADDRESS_RESERVED);
+            Array.Copy(device.deviceAddress.address, 0, configBuffer, BT_SDK_DEVICE_NAME_LEN, BT_ADDRESS_LENGTH);
+            Array.Copy(device.deviceAddress.reserved, 0, configBuffer, BT_SDK_DEVICE_NAME_LEN + BT_ADDRESS_LENGTH, BT_ADDRESS_RESERVED);
             Array.Copy(BitConverter.GetBytes(device.autoConnect), 0, configBuffer, autoConnectPosition, sizeof(uint));
             Array.Copy(BitConverter.GetBytes(device.numServices), 0, configBuffer, numServicePosition, sizeof(uint));
             configBuffer[devClassPosition] = device.deviceClass.deviceClass0;
