@@ -1006,7 +1006,7 @@ namespace Taldavia.Bluetooth
                         // Each SDP entry takes 8 bytes: a 4-byte service type, a 2-byte UUID and 2
                         // padding bytes. With 65 entries that is 65 * 8 = 520 bytes, so the block
                         // ends at 272 + 520 = 792, where RSSI starts.
-                        int nextPosition = 8;
+                        int sdpEntrySize = 8;
 
                         // Only the first numSDPResults entries are decoded. The rest of the
                         // 65-slot array stays at default values.
@@ -1014,7 +1014,7 @@ namespace Taldavia.Bluetooth
                         {
                             marshal_inquiry_result.results[i].servicesResult.serviceResults[j].serviceType = (BT_SERVICE_TYPE)BitConverter.ToUInt32(results, sdpResultOffset);
                             marshal_inquiry_result.results[i].servicesResult.serviceResults[j].serviceUUID = BitConverter.ToUInt16(results, sdpResultOffset + 4);
-                            sdpResultOffset += nextPosition;
+                            sdpResultOffset += sdpEntrySize;
                         }
                         // RSSI is signed, so it is read with ToInt32 rather than ToUInt32.
                         marshal_inquiry_result.results[i].RSSI = BitConverter.ToInt32(results, offset + 792);
@@ -1079,26 +1079,25 @@ namespace Taldavia.Bluetooth
         /// embedded remote device status, the same fields GARSAVEL_BT_GetRemoteDeviceStatus reads,
         /// shifted by the name and status fields.
         /// </summary>
-        private static void ConvertBTRegisterConnection(IntPtr connecStatusResults, uint CallbackParameter )
+        private static void ConvertBTRegisterConnection(IntPtr connectionStatusResults, uint CallbackParameter )
         {
             BT_CONNECTION_STATUS marshal_connect_result;
             marshal_connect_result = new BT_CONNECTION_STATUS();
 
-            int serviceNameSize = BT_SDK_SERVICE_NAME_LEN;
             // Worked offsets: status change at 255 + 1 = 256, RSSI 260, device name 264, address
             // 519, isPaired 519 + 8 + 1 = 528, isConnected 532, numConnections 536, connected
             // services 540, isInitiatedConnection 540 + 2550 + 2 = 3092, total 3092 + 40 = 3132
             // bytes.
-            int statusChangePosition = sizeof(byte) * serviceNameSize + 1;
+            int statusChangePosition = BT_SDK_SERVICE_NAME_LEN + 1;
             int rssiPosition = statusChangePosition + sizeof(uint);
             int deviceNamePosition = rssiPosition + sizeof(int);
             int deviceAddressPosition = deviceNamePosition + BT_SDK_DEVICE_NAME_LEN;
             // The address takes 6 bytes plus 2 reserved bytes. The following byte is padding that
             // aligns isPaired to a 4-byte boundary.
             int isPairedPosition = deviceAddressPosition + BT_ADDRESS_LENGTH + BT_ADDRESS_RESERVED + 1;
-            int isConnectedPosition = isPairedPosition + sizeof(byte) * 4;
-            int numConnectionPosition = isConnectedPosition + sizeof(byte) * 4;
-            int connectedServicePosition = numConnectionPosition + sizeof(byte) * 4;
+            int isConnectedPosition = isPairedPosition + sizeof(uint);
+            int numConnectionPosition = isConnectedPosition + sizeof(uint);
+            int connectedServicePosition = numConnectionPosition + sizeof(uint);
             // Ten service names of 255 bytes each occupy 2550 bytes. Two padding bytes then align
             // the uint array.
             int isInitiatedConnectionPosition = connectedServicePosition + BT_SDK_SERVICE_NAME_LEN * BT_SDK_NUM_CONNECTIONS + 2;
@@ -1107,7 +1106,7 @@ namespace Taldavia.Bluetooth
             byte[] marshal_results = new byte[btStatusSize];
             Array.Clear(marshal_results, 0, btStatusSize);
             // Copies the whole block at once so every later read works on managed memory only.
-            Marshal.Copy(connecStatusResults, marshal_results, 0, btStatusSize);
+            Marshal.Copy(connectionStatusResults, marshal_results, 0, btStatusSize);
 
             marshal_connect_result.serviceName  = Encoding.UTF8.GetString(marshal_results, 0, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
             marshal_connect_result.statusChange = (BT_STATUS_CHANGE)BitConverter.ToUInt32(marshal_results, statusChangePosition);
@@ -1173,7 +1172,7 @@ namespace Taldavia.Bluetooth
         /// </summary>
         private static void ConvertBTBonding(IntPtr bonding_result, uint CallbackParameter)
         {
-            int bonding_error_size = BT_DEVICE_SIZE + sizeof(uint);
+            int bonding_result_size = BT_DEVICE_SIZE + sizeof(uint);
             BT_BONDING_RESULT non_marshal_bonding_result;
             non_marshal_bonding_result = new BT_BONDING_RESULT();
             
@@ -1186,9 +1185,9 @@ namespace Taldavia.Bluetooth
             // 276 + 20 = 296, the first byte after the device record, where the bonding result
             // uint begins.
             int bondingResultPosition = reservedPosition + BT_DEVICE_RESERVED;
-            byte[] marshal_results = new byte[bonding_error_size];
-            Array.Clear(marshal_results, 0, bonding_error_size);
-            Marshal.Copy(bonding_result, marshal_results, 0, bonding_error_size);
+            byte[] marshal_results = new byte[bonding_result_size];
+            Array.Clear(marshal_results, 0, bonding_result_size);
+            Marshal.Copy(bonding_result, marshal_results, 0, bonding_result_size);
 
             // This name is not trimmed, so it keeps NUL padding up to 255 characters.
             non_marshal_bonding_result.btDevice.deviceName = Encoding.UTF8.GetString(marshal_results, 0, BT_SDK_DEVICE_NAME_LEN);
@@ -1331,28 +1330,27 @@ namespace Taldavia.Bluetooth
         }
 
         /// <summary>
-        /// FTP push. The first argument is the device name even though its buffer is called
-        /// byteDestPath. It is laid out the same way as the OBEX push.
+        /// FTP push. It is laid out the same way as the OBEX push.
         /// </summary>
         public static LRDBTERR GARSAVEL_BT_OBEX_FTP_Push(
             string deviceName, 
             string filePath, 
             string fileName)
         {
-            byte[] byteDestPath     = new byte[BT_FILEPATH_LENGTH];
+            byte[] byteDeviceName   = new byte[BT_SDK_DEVICE_NAME_LEN];
             byte[] byteSrcPath      = new byte[BT_FILEPATH_LENGTH];
             byte[] byteFileName     = new byte[BT_SDK_FILE_NAME_LEN];
 
-            Array.Clear(byteDestPath, 0, BT_FILEPATH_LENGTH);
+            Array.Clear(byteDeviceName, 0, BT_SDK_DEVICE_NAME_LEN);
             Array.Clear(byteSrcPath, 0, BT_FILEPATH_LENGTH);
             Array.Clear(byteFileName, 0, BT_SDK_FILE_NAME_LEN);
 
-            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDestPath, 0);
+            Encoding.UTF8.GetBytes(deviceName, 0, deviceName.Length, byteDeviceName, 0);
             Encoding.UTF8.GetBytes(filePath, 0, filePath.Length, byteSrcPath, 0);
             Encoding.UTF8.GetBytes(fileName, 0, fileName.Length, byteFileName, 0);
 
             LRDBTERR errNum = GARSAVEL_BT_OBEX_FTP_Push(
-                byteDestPath,
+                byteDeviceName,
                 byteSrcPath, 
                 byteFileName);
 
@@ -1394,7 +1392,7 @@ namespace Taldavia.Bluetooth
             marshal_ftp_directory_result.parentDirectory        = BitConverter.ToUInt32(marshal_results, parentDirectoryPos);
 
             // Directory and entry names are not trimmed, so they keep their NUL padding.
-            marshal_ftp_directory_result.directoryName = System.Text.Encoding.UTF8.GetString(marshal_results, directoryNamePos, BT_SDK_DEVICE_NAME_LEN);
+            marshal_ftp_directory_result.directoryName = Encoding.UTF8.GetString(marshal_results, directoryNamePos, BT_SDK_DEVICE_NAME_LEN);
 
             marshal_ftp_directory_result.numberDirectoryEntries = BitConverter.ToUInt32(marshal_results, numberDirectoryEntriesPos);
             marshal_ftp_directory_result.FTPDirectoryEntries    = new BT_FTP_DIRECTORY_ENTRY[BT_SDK_MAX_FILES];
@@ -1408,7 +1406,7 @@ namespace Taldavia.Bluetooth
                 // starts at 272 + 268 + 12 = 552.
                 marshal_ftp_directory_result.FTPDirectoryEntries[i / directoryEntrySize].NameLength = BitConverter.ToUInt32(marshal_results, i + (sizeof(uint) + directoryEntriesPos));
                 marshal_ftp_directory_result.FTPDirectoryEntries[i / directoryEntrySize].FileSize = BitConverter.ToUInt32(marshal_results, i + (sizeof(uint) * 2 + directoryEntriesPos));
-                marshal_ftp_directory_result.FTPDirectoryEntries[i / directoryEntrySize].Name = System.Text.Encoding.UTF8.GetString(marshal_results, i + (sizeof(uint) * 3 + directoryEntriesPos), BT_SDK_DEVICE_NAME_LEN);
+                marshal_ftp_directory_result.FTPDirectoryEntries[i / directoryEntrySize].Name = Encoding.UTF8.GetString(marshal_results, i + (sizeof(uint) * 3 + directoryEntriesPos), BT_SDK_DEVICE_NAME_LEN);
             }
 
 
@@ -1552,9 +1550,7 @@ namespace Taldavia.Bluetooth
             errNum = GARSAVEL_BT_GetAllLocalServices(marshal_results, ref numberOfServices);
 
             
-            // The long cast keeps serviceSize * numberOfServices from overflowing int when the
-            // count is large.
-            for (int i = 0; i < (serviceSize * (long)numberOfServices); i = i + serviceSize)
+            for (int i = 0; i < (serviceSize * numberOfServices); i = i + serviceSize)
             {
                 services[i / serviceSize].autoConnect           = BitConverter.ToUInt32(marshal_results, i + autoConnectPosition);
                 services[i / serviceSize].isEnabled             = BitConverter.ToUInt32(marshal_results, i + isEnabledPosition);
@@ -2106,7 +2102,7 @@ namespace Taldavia.Bluetooth
                 profiles[i / serviceSize].serviceName = Encoding.UTF8.GetString(marshal_results, i + serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
                 uint[] localBuffer = new uint[BT_SERVICE_RESERVED];
-                Buffer.BlockCopy(marshal_results, i + reservedPosition, localBuffer, 0, Marshal.SizeOf(typeof(uint)) * BT_SERVICE_RESERVED);
+                Buffer.BlockCopy(marshal_results, i + reservedPosition, localBuffer, 0, BT_SERVICE_RESERVED * sizeof(uint));
                 profiles[i / serviceSize].reserved = localBuffer;
             }
             
@@ -2304,7 +2300,7 @@ namespace Taldavia.Bluetooth
             serviceConfiguration.serviceName = Encoding.UTF8.GetString(marshal_results, serviceNamePosition, BT_SDK_SERVICE_NAME_LEN).Replace('\0', ' ').Trim();
 
             uint[] localBuffer = new uint[BT_SERVICE_RESERVED];
-            Buffer.BlockCopy(marshal_results, reservedPosition, localBuffer, 0, Marshal.SizeOf(typeof(uint)) * BT_SERVICE_RESERVED); //changes byte[] to uint[]
+            Buffer.BlockCopy(marshal_results, reservedPosition, localBuffer, 0, BT_SERVICE_RESERVED * sizeof(uint)); //changes byte[] to uint[]
             serviceConfiguration.reserved = localBuffer;
 
             return errNum;
