@@ -864,28 +864,27 @@ static int find_remote_service(const char *deviceName, const char *name, int ser
     return LRDBTERR_BT_CONF_SERVICE_TYPE_INVALID;
 }
 
-int GARSAVEL_BT_GetRemoteServiceByName(const char *deviceName, const char *serviceName, BT_SERVICE *record)
+/* Writes a stored device's remote service, found as find_remote_service finds it, into record. */
+static int get_remote_service(const char *deviceName, const char *name, int serviceType, BT_SERVICE *record)
 {
     STORED_DEVICE *device;
     BT_SERVICE *service;
     enter();
-    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    int result = find_remote_service(deviceName, name, serviceType, &device, &service);
     if (result == LRDBTERR_SUCCESS)
         *record = *service;
     leave();
     return result;
 }
 
+int GARSAVEL_BT_GetRemoteServiceByName(const char *deviceName, const char *serviceName, BT_SERVICE *record)
+{
+    return get_remote_service(deviceName, serviceName, 0, record);
+}
+
 int GARSAVEL_BT_GetRemoteServiceByType(const char *deviceName, int serviceType, BT_SERVICE *record)
 {
-    STORED_DEVICE *device;
-    BT_SERVICE *service;
-    enter();
-    int result = find_remote_service(deviceName, NULL, serviceType, &device, &service);
-    if (result == LRDBTERR_SUCCESS)
-        *record = *service;
-    leave();
-    return result;
+    return get_remote_service(deviceName, NULL, serviceType, record);
 }
 
 int GARSAVEL_BT_ModifyRemoteServiceByName(const char *deviceName, const char *serviceName, const BT_SERVICE *record)
@@ -911,28 +910,27 @@ static void delete_service(BT_SERVICE *services, int *count, BT_SERVICE *service
     (*count)--;
 }
 
-int GARSAVEL_BT_DeleteRemoteServiceByName(const char *deviceName, const char *serviceName)
+/* Deletes a stored device's remote service, found as find_remote_service finds it. */
+static int delete_remote_service(const char *deviceName, const char *name, int serviceType)
 {
     STORED_DEVICE *device;
     BT_SERVICE *service;
     enter();
-    int result = find_remote_service(deviceName, serviceName, 0, &device, &service);
+    int result = find_remote_service(deviceName, name, serviceType, &device, &service);
     if (result == LRDBTERR_SUCCESS)
         delete_service(device->services, &device->numServices, service);
     leave();
     return result;
 }
 
+int GARSAVEL_BT_DeleteRemoteServiceByName(const char *deviceName, const char *serviceName)
+{
+    return delete_remote_service(deviceName, serviceName, 0);
+}
+
 int GARSAVEL_BT_DeleteRemoteServiceByType(const char *deviceName, int serviceType)
 {
-    STORED_DEVICE *device;
-    BT_SERVICE *service;
-    enter();
-    int result = find_remote_service(deviceName, NULL, serviceType, &device, &service);
-    if (result == LRDBTERR_SUCCESS)
-        delete_service(device->services, &device->numServices, service);
-    leave();
-    return result;
+    return delete_remote_service(deviceName, NULL, serviceType);
 }
 
 /* ---- Local serial-port servers ---- */
